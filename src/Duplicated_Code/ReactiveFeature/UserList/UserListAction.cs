@@ -1,0 +1,16 @@
+using dradaria.agent.framework.util;
+
+namespace dradaria.agent.ReactiveManagement
+{
+    public class UserListAction : BaseReactiveFeature
+    {
+        private static readonly AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(UserListAction)));
+        private ReactiveUserListController _ReactiveUserListController = new ReactiveUserListController();
+
+        public UserListAction(ReactiveActionParameters _ReactiveActionParameters)
+            : base(_ReactiveActionParameters)
+        {
+            _ReactiveController = _ReactiveUserListController;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace dradaria.agent.ReactiveManagement
+{
+    interface ITriggerSendOngoingRequests
+    {
+        void SendOngoingRequests();
+    }
+}

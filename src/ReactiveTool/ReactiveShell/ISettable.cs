@@ -1,0 +1,7 @@
+namespace dradaria.agent.ReactiveManagement
+{
+    internal interface ISettable
+    {
+        void Set(object obj);
+    }
+}

@@ -1,0 +1,11 @@
+namespace dradaria.agent.ReactiveManagement
+{
+    public enum StartupImpactType
+    {
+        None,
+        High,
+        Medium,
+        Low,
+        NotMeasured
+    }
+}

@@ -1,0 +1,9 @@
+namespace dradaria.agent.ReactiveManagement
+{
+        public enum StartupType
+        {
+            None,
+            Registry,
+            Folder
+        }
+}
