@@ -2,7 +2,6 @@ using dradaria.agent.framework;
 using System;
 using System.ServiceProcess;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.messageHandling;
 
 namespace dradaria.agent.ReactiveManagement
 {

@@ -1,5 +1,4 @@
 using dradaria.agent.framework;
-using dradaria.agent.framework.License;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.xmpp;
 using System;
@@ -167,7 +166,7 @@ namespace dradaria.agent.ReactiveManagement
 
                 lock (reqLock)
                 {
-                    if (Requests.Contains(ReactiveActionParameters.FeatureString))
+                    if (Requests.Contains(ReactiveActionParameters.Uuid))
                     {
                         Logger.WarnFormat("ActionRequests[{0}] already in progress; skipping", ReactiveActionParameters.FeatureString);
                         return;

@@ -8,13 +8,10 @@ using System.IO;
 
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.Utils;
 using log4net;
 using dradaria.agent.framework.xmpp;
-using dradaria.agent.framework.Core.Supervisor;
 using System.Management;
 using System.Xml.Linq;
-using dradaria.agent.framework.security;
 using Newtonsoft.Json;
 
 namespace dradaria.agent.ReactiveManagement
@@ -799,39 +796,5 @@ namespace dradaria.agent.ReactiveManagement
     {
         public Property[] Property { get; set; }
         public object[] Data { get; set; }
-    }
-
-    public enum FeatureAction
-    {
-        // Service
-        StartService, StopService, RestartService, RestartDelayService,
-        // Process
-        StartProcess, StopProcess, RestartProcess, RestartDelayProcess, UpdateProcessPriority,
-        // Registry
-        ReadValue, DeleteKey, DeleteValue, EditValue, CreateValue, BackupKey, BackupValue,
-        // Domain
-        GetDomains, GetMemberships, JoinDomain, RemoveFromDomain, GetLocalGroups, GetLocalGroupMembers, AddToLocalGroup, ChangeAdminPwd, RemoveFromLocalGroup,
-        // Printer
-        GetPrinters, GetPrinterJobs, StartPrinter, StopPrinter, ClearPrinter, DeletePrinterJob,
-        // Computer Details
-        GetIPHostInfo, NetworkInformation, ComputerSystemInformation, ComputerSystemPagingInformation, SystemDevicesInformation, SystemDrivesInformation, SystemSoftwareInformation, SystemDriversInformation, OpenHandlesInformation,
-        // Patch Maintenance
-        TryScanForNewPatches, StartDownloadOrWaitList, TryInstallApprovedPatches, StopCurrentJob, StopCurrentJobInTime, TrySetReminderNextReboot, TryDeferUntilDayTime, ResetDeferralSettings, TryInstallApprovedPatchesNow,
-        // Application Control
-        ListApplication, DownloadApplication, InstallApplication, DeleteApplication, ExecuteApplication, KillApplication, SetLicense, UnsetLicense,
-        // Patch Management
-        Perform_Recheck, Install_Patch, Uninstall_Patch, Install_Appr_Patch, Skip_Unskip,
-        // Schedule
-        AddSchedule, EditSchedule, DeleteSchedule, ForceExec, GetTaskResult,
-        // Power
-        ForceReboot, CancelReboot, ForceShutdown, CancelShutdown, DelayReboot, DelayShutdown,
-        // Computer Control
-        RefreshDevice, InstallMSI, InstallEXE, Custom, InPolicy, Compliant, getTools, RunTools, GetPluginsAssessmentRequest, GetPluginsRemediationRequest, GetLastPluginsAssessmentRemediationRequest, GetAgentOptions, SetAgentOptions, VariableOptions, RemoveAgent, GetSecondaryProxyStatus, SendPlatformConfig, RestartTrio, SpreadRandomDelay, TriggerManualTaskExecution,
-        // Event Log
-        GenerateEventLog, CreateEventLog,
-        // Command
-        CallExecutionLogic, GetInformation,
-        // Unknown
-        Unknown
     }
 }

@@ -1,4 +1,5 @@
 using dradaria.agent.framework.util;
+using dradaria.agent.framework;
 
 namespace dradaria.agent.ReactiveManagement
 {

@@ -31,4 +31,31 @@ namespace Shell32
             get;
         }
     }
+    [ComImport]
+    [Guid("D8F015C0-C278-11CE-A49E-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface Shell
+    {
+        [DispId(0x60020002)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        Folder NameSpace([In, MarshalAs(UnmanagedType.Struct)] object vDir);
+    }
+    [ComImport]
+    [Guid("88A05C00-F000-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface ShellLinkObject
+    {
+        string Path
+        {
+            [DispId(0x60020000)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+        string Arguments
+        {
+            [DispId(0x60020006)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+    }
 }
