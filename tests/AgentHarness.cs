@@ -47,8 +47,16 @@ namespace ReactiveManagement.Tests
             Environment.SetEnvironmentVariable("WINDOWS_HOST_STATE", state);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(WorkFolder, "registry"));
 
-            XElement config = XDocument.Load(GetConfigItem.AgentConfigPath).Root;
+            // The Supervisor on a free port of this machine, written into the agent config the agent reads.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            XDocument configDocument = XDocument.Load(GetConfigItem.AgentConfigPath);
+            XElement config = configDocument.Root;
             XElement server = config.Element("ServerConfig");
+            server.SetElementValue("Port", port);
+            configDocument.Save(GetConfigItem.AgentConfigPath);
             XElement xmpp = config.Element("XmppConfig");
             _supervisor = new SupervisorServer((string)server.Element("ServerIP"), (int)server.Element("Port"),
                 (string)xmpp.Element("UserName"), (string)xmpp.Element("Password"), Path.Combine(WorkFolder, "Received"));

@@ -113,7 +113,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementBaseObject : IDisposable
+    public partial class ManagementBaseObject : IDisposable
     {
         internal XElement Instance;
         internal ManagementBaseObject(XElement instance) { Instance = instance; }
@@ -124,7 +124,7 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObject : ManagementBaseObject
+    public partial class ManagementObject : ManagementBaseObject
     {
         internal ManagementObject(XElement instance) : base(instance) { }
 
