@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using dradaria.agent.framework.util;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static ReactiveManagement.Tests.AgentHarness;
+
+namespace ReactiveManagement.Tests
+{
+    public class ApplicationStartupTests
+    {
+        const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        const string Run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        const string Run32 = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Run";
+        const string Approved = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
+        const string MSConfig = @"SOFTWARE\Microsoft\Shared Tools\MSConfig\";
+        const string Sid = "S-1-5-18";
+
+        static RegistryKey Key(string path)
+        {
+            var server = Server; // the harness sets MONO_REGISTRY_PATH
+            return path.StartsWith(Sid) ? Registry.Users.CreateSubKey(path) : Registry.LocalMachine.CreateSubKey(path);
+        }
+
+        static void Values(string path, params object[] nameValue)
+        {
+            using (RegistryKey key = Key(path))
+            {
+                for (int i = 0; i < nameValue.Length; i += 2)
+                {
+                    key.SetValue((string)nameValue[i], nameValue[i + 1]);
+                }
+            }
+        }
+
+        static JArray List(string feature)
+        {
+            return (JArray)Extended(Request(feature, "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}"))["Data"];
+        }
+
+        static JToken Item(JArray list, string field, string value)
+        {
+            return list.FirstOrDefault(a => string.Equals((string)a[field], value, StringComparison.OrdinalIgnoreCase));
+        }
+
+        static JToken Act(string feature, string action, string target, string userSid = null)
+        {
+            string globals = userSid == null ? "[]" : new JArray(new JObject { ["paramName"] = "UserSID", ["paramValue"] = userSid }).ToString();
+            string json = "{'globalParameters':" + globals + ",'targets':[" + new JObject { ["targetId"] = target } + "]}";
+            return Results(Request(feature, action, json)).Single();
+        }
+
+        static void Patches(params string[] keyVersion)
+        {
+            var root = new XElement("ThirdPartyPatches");
+            for (int i = 0; i < keyVersion.Length; i += 2)
+            {
+                root.Add(new XElement("ThirdPartyPatch", new XElement("RegistryKeyName", keyVersion[i]), new XElement("InstalledVersion", keyVersion[i + 1]),
+                    new XElement("InstallerUrl", "http://127.0.0.1/" + keyVersion[i]), new XElement("PatchGuid", "guid-" + keyVersion[i])));
+            }
+            var server = Server;
+            root.Save(Path.Combine(ReactiveXMLParams.xmlRequestFileSubDirFullPath, "ThirdPartyPatches.xml"));
+        }
+
+        static string StartupFolder()
+        {
+            string profile = Path.Combine(WorkFolder, "profile");
+            Values(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + Sid, "ProfileImagePath", profile);
+            return Directory.CreateDirectory(Path.Combine(profile, @"AppData\Roaming\Microsoft\Windows\Start Menu\Programs\Startup")).FullName;
+        }
+
+        [Fact]
+        public void ApplicationListShowsVisibleApplicationsWithTheirDetailsAndUpdateLink()
+        {
+            Patches("I5EDITOR", "1.2.30");
+            Values(Uninstall + "i5Editor", "DisplayName", "i5 Editor", "Publisher", "i5 Corp", "DisplayVersion", " 1.02.0030", "EstimatedSize", 2048,
+                "InstallDate", "20130304", "QuietUninstallString", "i5 /S");
+            Values(Uninstall + "i5Hidden", "DisplayName", "i5 Hidden", "SystemComponent", 1);
+            Values(Sid + @"\" + Uninstall + "i5UserTool", "DisplayName", "i5 User Tool", "DisplayVersion", "2.0");
+
+            JArray list = List("ApplicationController");
+
+            JToken editor = Item(list, "name", "i5 Editor");
+            Assert.Equal(@"HKEY_LOCAL_MACHINE\" + Uninstall + "i5Editor", (string)editor["applicationID"], true);
+            Assert.Equal("i5 Corp", (string)editor["publisher"]);
+            Assert.Equal("1.2.30", (string)editor["version"]);
+            Assert.Equal(2048, (int)editor["size"]);
+            Assert.Equal("2013-03-04T00:00:00.0000000", (string)editor["installDate"]);
+            Assert.True((bool)editor["silentUninstall"]);
+            Assert.Equal("http://127.0.0.1/I5EDITOR", (string)editor["updateLink"]);
+            Assert.Equal("guid-I5EDITOR", (string)editor["patchGUID"]);
+            Assert.Null(Item(list, "name", "i5 Hidden"));
+            Assert.Null((string)Item(list, "name", "i5 User Tool")["updateLink"]);
+        }
+
+        [Theory]
+        [InlineData("SystemComponent", 0, true)]
+        [InlineData("SystemComponent", 1, false)]
+        [InlineData("ReleaseType", "Hotfix", false)]
+        [InlineData("ParentDisplayName", "i5 Suite", false)]
+        public void ApplicationVisibilityFollowsSystemComponentReleaseTypeAndParent(string valueName, object data, bool visible)
+        {
+            string name = "i5Vis" + valueName + data;
+            Values(Uninstall + name, "DisplayName", name, valueName, data);
+
+            Assert.Equal(visible, Item(List("ApplicationController"), "name", name) != null);
+        }
+
+        [Theory]
+        [InlineData("20120310", "1.0", "1.0", "2012-03-10T00:00:00.0000000", true)]
+        [InlineData("March 2012", "3, 0, 01", "3.0.1", null, true)]
+        [InlineData("20120310", "1.2.30", "1.2.31", "2012-03-10T00:00:00.0000000", false)]
+        public void InstallDateAndUpdateLinkMatch(string installDate, string displayVersion, string patchVersion, string expectedDate, bool linked)
+        {
+            string key = "i5Link" + Guid.NewGuid().ToString("N");
+            Patches("other", displayVersion, key, patchVersion);
+            Values(Uninstall + key, "DisplayName", key, "DisplayVersion", displayVersion, "InstallDate", installDate);
+
+            JToken app = Item(List("ApplicationController"), "name", key);
+            Assert.Equal(expectedDate, (string)app["installDate"]);
+            Assert.Equal(linked ? "http://127.0.0.1/" + key : null, (string)app["updateLink"]);
+        }
+
+        [Fact]
+        public void UninstallRunsTheQuietUninstallStringAndReportsItsExitCode()
+        {
+            string script = Path.Combine(WorkFolder, "i5uninstall.sh");
+            File.WriteAllText(script, "exit 3\n");
+            Values(Uninstall + "i5Removable", "DisplayName", "i5 Removable", "QuietUninstallString", "sh " + script);
+            Values(Uninstall + "i5Fixed", "DisplayName", "i5 Fixed", "UninstallString", "sh " + script);
+
+            JToken removed = Act("ApplicationController", "Uninstall", @"HKEY_LOCAL_MACHINE\" + Uninstall + "i5Removable");
+            JToken kept = Act("ApplicationController", "Uninstall", @"HKEY_LOCAL_MACHINE\" + Uninstall + "i5Fixed");
+
+            Assert.Equal("Completed", (string)removed["status"]);
+            Assert.Equal("Uninstall Application i5 Removable exited with return code 3.", (string)removed["statusDetail"]);
+            Assert.Equal("Failed", (string)kept["status"]);
+            Assert.Equal(@"Cannot silently uninstall application HKEY_LOCAL_MACHINE\" + Uninstall + "i5Fixed or it was uninstalled.", (string)kept["statusDetail"]);
+        }
+
+        [Fact]
+        public void StartupListShowsRunValuesAndStartupFolderFilesByUserTypeAndName()
+        {
+            Values(Run, "i5HklmRun", "\"/opt/i5/hklm.exe\" /start");
+            Values(Run32, "i5HklmRun32", "/opt/i5/hklm32.exe");
+            Values(Sid + @"\" + Run, "i5UserRun", "/opt/i5/user.exe");
+            File.WriteAllText(Path.Combine(StartupFolder(), "i5Note.lnk"), "i5");
+
+            JToken response = Extended(Request("StartupController", "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}"));
+            JArray list = (JArray)response["Data"];
+
+            Assert.Equal("True", (string)response["Property"][0]["propertyValue"]);
+            Assert.Equal("\"/opt/i5/hklm.exe\" /start", (string)Item(list, "applicationID", "All Users|64|i5HklmRun")["commandLine"]);
+            Assert.Equal("Registry", (string)Item(list, "applicationID", "All Users|32|i5HklmRun32")["startupType"]);
+            Assert.Equal(Sid, (string)Item(list, "applicationID", Sid + "|64|i5UserRun")["userSID"]);
+            JToken file = Item(list, "applicationID", Sid + "|00|i5Note.lnk");
+            Assert.Equal("Folder", (string)file["startupType"]);
+            Assert.All(new[] { file, Item(list, "applicationID", "All Users|64|i5HklmRun") }, i => Assert.True((bool)i["enabled"]));
+        }
+
+        [Theory]
+        [InlineData("All Users|64|i5W8Run", Run, Approved + "Run")]
+        [InlineData(Sid + "|32|i5W8Run32", Sid + @"\" + Run32, Sid + @"\" + Approved + "Run32")]
+        [InlineData(Sid + "|00|i5W8.lnk", null, Sid + @"\" + Approved + "StartupFolder")]
+        public void Windows8DisableAndEnableWriteStartupApprovedData(string id, string runKey, string approvedKey)
+        {
+            string name = id.Split('|')[2];
+            if (runKey == null)
+            {
+                File.WriteAllText(Path.Combine(StartupFolder(), name), "i5");
+            }
+            else
+            {
+                Values(runKey, name, "/opt/i5/" + name + ".exe");
+            }
+
+            Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", id)["status"]);
+            byte[] disabled = (byte[])Key(approvedKey).GetValue(name);
+            JToken item = Item(List("StartupController"), "applicationID", id);
+            Assert.Equal("Failed", (string)Act("StartupController", "DisableStartup", id)["status"]);
+            Assert.Equal("Completed", (string)Act("StartupController", "EnableStartup", id)["status"]);
+
+            Assert.Equal(new byte[] { 3, 0, 0, 0 }, disabled.Take(4));
+            DateTime disabledAt = new DateTime(BitConverter.ToInt64(disabled, 4) + new DateTime(1600, 12, 31, 20, 0, 0).Ticks);
+            Assert.InRange(disabledAt, DateTime.Now.AddMinutes(-5), DateTime.Now);
+            Assert.False((bool)item["enabled"]);
+            Assert.Equal(disabledAt.ToString("o"), (string)item["disabledTime"]);
+            Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, (byte[])Key(approvedKey).GetValue(name));
+            Assert.True((bool)Item(List("StartupController"), "applicationID", id)["enabled"]);
+        }
+
+        [Fact]
+        public void Windows7DisableAndEnableGoThroughMSConfigKeysAndTheBackupFile()
+        {
+            string version = WindowsHost.MachineState.Change(root => SetVersion(root, "6.1.7601"));
+            try
+            {
+                Values(Run, "i5W7Run", "/opt/i5/w7.exe");
+                Values(Sid + @"\" + Run, "i5W7User", "/opt/i5/w7user.exe");
+                string file = Path.Combine(StartupFolder(), "i5W7.lnk");
+                File.WriteAllText(file, "i5 shortcut");
+
+                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", "All Users|64|i5W7Run")["status"]);
+                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", Sid + "|64|i5W7User")["status"]);
+                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", Sid + "|00|i5W7.lnk")["status"]);
+
+                Assert.Null(Key(Run).GetValue("i5W7Run"));
+                Assert.False(File.Exists(file));
+                string backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "pss", "i5W7.lnk.Startup");
+                Assert.Equal("i5 shortcut", File.ReadAllText(backup));
+                using (RegistryKey reg = Key(MSConfig + @"startupreg\i5W7Run"))
+                {
+                    Assert.Equal(new object[] { "/opt/i5/w7.exe", "HKLM", Run, DateTime.Now.Year }, new[] { "command", "hkey", "key", "YEAR" }.Select(n => reg.GetValue(n)));
+                }
+                JArray list = List("StartupController");
+                JToken[] disabled = { Item(list, "applicationID", "All Users|32|i5W7Run"), Item(list, "applicationID", "|32|i5W7User"), list.First(i => (string)i["name"] == "i5W7") };
+                Assert.All(disabled, i => Assert.False((bool)i["enabled"]));
+                Assert.StartsWith(Sid + "|00|", (string)disabled[2]["applicationID"]);
+
+                Assert.All(disabled, i => Assert.Equal("Completed", (string)Act("StartupController", "EnableStartup", (string)i["applicationID"], Sid)["status"]));
+                Assert.Equal("/opt/i5/w7.exe", Key(Run).GetValue("i5W7Run"));
+                Assert.Equal("/opt/i5/w7user.exe", Key(Sid + @"\" + Run).GetValue("i5W7User"));
+                Assert.Equal("i5 shortcut", File.ReadAllText(file));
+                Assert.False(File.Exists(backup));
+                Assert.DoesNotContain(Key(MSConfig + "startupreg").GetSubKeyNames(), k => k.StartsWith("i5w7", StringComparison.OrdinalIgnoreCase));
+            }
+            finally
+            {
+                WindowsHost.MachineState.Change(root => SetVersion(root, version));
+            }
+        }
+
+        static string SetVersion(XElement root, string version)
+        {
+            XElement os = root.Element("Win32_OperatingSystem");
+            string old = (string)os.Attribute("Version");
+            os.SetAttributeValue("Version", version);
+            return old;
+        }
+
+        [Theory]
+        [InlineData(1000000, 0, "High")]
+        [InlineData(0, 3145728, "High")]
+        [InlineData(300000, 0, "Medium")]
+        [InlineData(0, 307200, "Medium")]
+        [InlineData(299999, 307199, "Low")]
+        public void StartupImpactComesFromTheStartupInfoXml(int cpu, int disk, string impact)
+        {
+            Values(Run, "i5Impact", "\"/opt/i5/impact.exe\"");
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"wdi\LogFiles\StartupInfo");
+            Directory.CreateDirectory(folder);
+            new XElement("StartupData", new XElement("Process", new XAttribute("Name", "/opt/i5/impact.exe"), new XAttribute("PID", "4242"),
+                new XElement("ParentPID", "4"), new XElement("DiskUsage", disk), new XElement("CpuUsage", cpu), new XElement("CommandLine", "/opt/i5/impact.exe")))
+                .Save(Path.Combine(folder, "i5_StartupInfo.xml"));
+
+            JToken item = Item(List("StartupController"), "applicationID", "All Users|64|i5Impact");
+
+            Assert.Equal(impact, (string)item["startupImpact"]);
+            Assert.Equal(new[] { cpu, disk }, new[] { (int)item["cPU"], (int)item["disk"] });
+            Assert.Equal("4242", (string)item["pID"]);
+        }
+    }
+}
