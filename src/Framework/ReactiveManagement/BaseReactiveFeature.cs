@@ -84,6 +84,7 @@ namespace dradaria.agent.ReactiveManagement
             resultInProgress.Status = ResponseStatus.Completed.ToString();
             try
             {
+                StartBackgroundThread();
                 if (IsActionType(typeof(FeatureAction_DelayReboot)))
                 {
                     delayRebootActionList.Add(_ReactiveActionParameters.Uuid);
