@@ -67,6 +67,10 @@ namespace dradaria.agent.ReactiveManagement
                         break;
                     case FeatureAction.SetPermission:
                         break;
+                    case FeatureAction.InUseData:
+                        targetData = _ReactiveRegistryController.GetKeyInUse(out returnMessage);
+                        status = returnMessage == null;
+                        break;
                     default:
                         status = false;
                         returnMessage = string.Format("Registry action {0} is invalid.", featureAction.ToString());
