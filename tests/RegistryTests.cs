@@ -74,13 +74,17 @@ namespace ReactiveManagement.Tests
         }
 
         [Fact]
-        public void NewKeyCreatesTheSubKey()
+        public void NewKeyCreatesTheSubKeyAlsoInAUsersHive()
         {
             string key = NewKey();
+            string user = "Software\\" + key.Substring(key.LastIndexOf('\\') + 1);
+            Registry.Users.CreateSubKey("S-1-5-19\\" + user).Close();
 
             Completed(Run("NewKey", "child", "Key", key));
+            Completed(Run("NewKey", "child", "Key", "HKEY_USERS\\S-1-5-19\\" + user));
 
             Assert.NotNull(Open(key + "\\child"));
+            Assert.NotNull(Registry.Users.OpenSubKey("S-1-5-19\\" + user + "\\child"));
         }
 
         [Fact]

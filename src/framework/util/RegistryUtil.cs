@@ -17,8 +17,8 @@ namespace dradaria.agent.framework.util
         }
 
         /// <summary>
-        /// Splits the hive off a full key path (HKEY_LOCAL_MACHINE\SOFTWARE\...): returns the hive's root key,
-        /// or null for an unknown hive, and leaves in keyPath the path below it.
+        /// Splits the hive off a full key path (HKEY_LOCAL_MACHINE\SOFTWARE\..., HKEY_USERS\<SID>\...): returns the
+        /// hive's root key, or null for an unknown hive, and leaves in keyPath the path below it.
         /// </summary>
         public static RegistryKey GetRootKey(ref string keyPath)
         {
@@ -31,7 +31,15 @@ namespace dradaria.agent.framework.util
                 case "HKEY_LOCAL_MACHINE":
                     return Registry.LocalMachine;
                 case "HKEY_USERS":
-                    return Registry.Users;
+                    if (keyPath.Length == 0)
+                    {
+                        return Registry.Users;
+                    }
+                    // below HKEY_USERS each user's hive is HKEY_USERS\<SID> (its Name is the root of the user's paths)
+                    index = keyPath.IndexOf('\\');
+                    string sid = index < 0 ? keyPath : keyPath.Substring(0, index);
+                    keyPath = index < 0 ? string.Empty : keyPath.Substring(index + 1).Trim('\\');
+                    return Registry.Users.OpenSubKey(sid, true);
                 case "HKEY_CURRENT_USER":
                     return Registry.CurrentUser;
                 case "HKEY_CLASSES_ROOT":
@@ -58,7 +66,9 @@ namespace dradaria.agent.framework.util
             {
                 return root;
             }
-            return root.OpenSubKey(path.Replace("\\\\", "\\"), writable);
+            RegistryKey regKey = root.OpenSubKey(path.Replace("\\\\", "\\"), writable);
+            CloseKey(root);
+            return regKey;
         }
 
         private static void CloseKey(RegistryKey regKey)
@@ -527,6 +537,7 @@ namespace dradaria.agent.framework.util
                     }
                     return false;
                 }
+                CloseKey(hive);
                 RegistryKey regKey = null;
                 try
                 {
