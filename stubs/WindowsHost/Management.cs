@@ -29,7 +29,7 @@ namespace System.Management
     public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Wql = new Regex(@"^\s*select\s+(?<props>.+?)\s+from\s+(?<cls>\w+)(\s+where\s+(?<where>.+?))?\s*$", RegexOptions.IgnoreCase);
-        private static readonly Regex Condition = new Regex(@"^\s*(?<prop>\w+)\s*(?<op>=|<>|!=|\blike\b)\s*(['""])(?<value>.*)\3\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex Condition = new Regex(@"^\s*(?<prop>\w+)\s*(?<op>=|<>|!=|\blike\b)\s*(['""])(?<value>.*)\1\s*$", RegexOptions.IgnoreCase);
         private readonly ObjectQuery _query;
 
         public ManagementObjectSearcher(string query) : this(null, new ObjectQuery(query)) { }
