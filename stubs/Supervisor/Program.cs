@@ -1,7 +1,9 @@
 // Stand-in for the management server: the console of SupervisorServer. Each line typed is a request,
-// "<feature> <action> [request JSON]"; each response is printed decoded.
+// "<feature> <action> [request JSON]"; each response is printed decoded. "offer <file>" offers a file for Upload
+// and prints the transferUUID to put in the Upload request.
 using System;
 using System.Configuration;
+using System.IO;
 
 namespace Supervisor
 {
@@ -14,11 +16,24 @@ namespace Supervisor
             {
                 server.ResponseReceived += Print;
                 server.Start();
-                Console.WriteLine("Supervisor listening at {0}. Type: <feature> <action> [request JSON]", server.BaseUrl);
+                Console.WriteLine("Supervisor listening at {0}, keeping received files in {1}. Type: <feature> <action> [request JSON], or offer <file>", server.BaseUrl, Path.GetFullPath(server.Folder));
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
                     string[] words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length > 1 && words[0] == "offer")
+                    {
+                        string file = line.Trim().Substring(5).Trim();
+                        if (File.Exists(file))
+                        {
+                            Console.WriteLine("offered {0} for Upload as transferUUID {1}", Path.GetFullPath(file), server.Offer(file));
+                        }
+                        else
+                        {
+                            Console.WriteLine("no file {0}", file);
+                        }
+                        continue;
+                    }
                     if (words.Length < 2)
                     {
                         if (words.Length > 0)

@@ -1,7 +1,9 @@
 // Stand-in for the management server (a server that commands other machines): answers the BOSH subset the
 // agent's HttpBindClient uses (session request, SASL PLAIN sign-in, long polling), sends the agent reactive
 // requests (subject ApplianceActionRequest) and decodes its responses (subject ApplianceActionSend),
-// reassembling the extended response from its chunks.
+// reassembling the extended response from its chunks. /FileTransfer/?transferUUID=… serves (GET) the files offered
+// for Upload and, like /LogRetrieval/, keeps (POST) the files the agent sends in Folder/<transferUUID>/;
+// ?error=<kind> takes the agent's report of a failed transfer (appended to Folder/errors.log).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +40,7 @@ namespace Supervisor
         private readonly Queue<XElement> _outgoing = new Queue<XElement>();
         private readonly Dictionary<string, StringBuilder> _chunks = new Dictionary<string, StringBuilder>();
         private readonly List<SupervisorResponse> _responses = new List<SupervisorResponse>();
+        private readonly Dictionary<string, string> _offers = new Dictionary<string, string>(); // transferUUID -> file
 
         public SupervisorServer(string host, int port, string user, string password, string folder)
         {
@@ -102,6 +105,14 @@ namespace Supervisor
             }
         }
 
+        /// <summary>Offers a file for Upload; returns the transferUUID the agent fetches it under.</summary>
+        public string Offer(string file)
+        {
+            string uuid = Guid.NewGuid().ToString();
+            lock (_lock) { _offers[uuid] = Path.GetFullPath(file); }
+            return uuid;
+        }
+
         private static XElement Property(string name, string value)
         {
             return new XElement(Properties + "property", new XElement(Properties + "name", name),
@@ -139,6 +150,10 @@ namespace Supervisor
                     }
                     Reply(context, 200, Bind(body).ToString(SaveOptions.DisableFormatting));
                 }
+                else if (path.StartsWith("/FileTransfer/", StringComparison.OrdinalIgnoreCase) || path.StartsWith("/LogRetrieval/", StringComparison.OrdinalIgnoreCase))
+                {
+                    Transfer(context);
+                }
                 else
                 {
                     Reply(context, 404, "");
@@ -148,6 +163,47 @@ namespace Supervisor
             {
                 Console.Error.WriteLine("Supervisor: {0}", ex.Message);
                 try { Reply(context, 500, ""); } catch (Exception) { }
+            }
+        }
+
+        private void Transfer(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string uuid = request.QueryString["transferUUID"], error = request.QueryString["error"];
+            if (error != null)
+            {
+                string line = string.Format("agent reported a failed {0} transfer: {1}", error, new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd());
+                lock (_lock) { File.AppendAllText(Path.Combine(Folder, "errors.log"), line + Environment.NewLine); }
+                Console.WriteLine(line);
+                Reply(context, 200, "");
+            }
+            else if (request.HttpMethod == "GET")
+            {
+                string file;
+                lock (_lock) { _offers.TryGetValue(uuid ?? "", out file); }
+                if (file == null)
+                {
+                    Reply(context, 404, "");
+                    return;
+                }
+                byte[] data = File.ReadAllBytes(file);
+                context.Response.ContentLength64 = data.Length;
+                context.Response.OutputStream.Write(data, 0, data.Length);
+                context.Response.Close();
+                Console.WriteLine("agent fetched {0} (transfer {1})", file, uuid);
+            }
+            else
+            {
+                string name = Path.GetFileName(new System.Net.Mime.ContentDisposition(request.Headers["Content-Disposition"]).FileName);
+                string folder = Path.Combine(Folder, uuid);
+                Directory.CreateDirectory(folder);
+                string file = Path.GetFullPath(Path.Combine(folder, name));
+                using (FileStream output = File.Create(file))
+                {
+                    request.InputStream.CopyTo(output);
+                }
+                Reply(context, 200, "");
+                Console.WriteLine("received {0} ({1} bytes) for transfer {2} at {3}", name, new FileInfo(file).Length, uuid, file);
             }
         }
 

@@ -89,6 +89,10 @@ namespace dradaria.agent.ReactiveManagement
                     Logger.ErrorFormat("{0} action {1} caught exception: {2}", controllerName, featureAction.ToString(), returnMessage);
                 }
             }
+            if (returnList.Count == 0 && returnMessage != null)
+            {
+                returnList = targetList.Select(target => new Result { Target = target, Status = ResponseStatus.Failed.ToString(), StatusDetail = returnMessage }).ToList();
+            }
 
             return returnList;
         }
@@ -198,6 +202,7 @@ namespace dradaria.agent.ReactiveManagement
         private Result SendFile(string target, bool execute)
         {
             Result returnResult = new Result();
+            returnResult.Target = target;
             returnResult.Status = ResponseStatus.Failed.ToString();            
             string transferUUID = GetActionParameterValue(FileSystemActionParameter.transferUUID.ToString(), null);
             string path = GetActionParameterValue(FileSystemActionParameter.path.ToString(), null);
