@@ -72,6 +72,11 @@ namespace ReactiveManagement.Tests
             var storedResponse = server.WaitForResponse(stored, TimeSpan.FromSeconds(30));
             Assert.Equal("Completed", storedResponse.Status);
             Assert.Equal("stored", storedResponse.ExtendedResponse);
+            // The agent removes the record once its send has returned, just after the Supervisor has the response.
+            for (int i = 0; i < 50 && File.ReadAllText(ReactiveXMLParams.xmlRequestFileFullPath).Contains(crashed); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
             Assert.DoesNotContain(crashed, File.ReadAllText(ReactiveXMLParams.xmlRequestFileFullPath));
         }
     }

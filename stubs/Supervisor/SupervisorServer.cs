@@ -246,7 +246,16 @@ namespace Supervisor
             {
                 string[] parts = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Value)).Split('\0');
                 bool ok = parts.Length == 3 && parts[1] == _user && parts[2] == _password;
-                lock (_lock) { _sessions[sid] = ok ? parts[1] : null; }
+                lock (_lock)
+                {
+                    // A new sign-in of the user replaces its older sessions (an agent that restarted).
+                    foreach (string old in _sessions.Where(pair => ok && pair.Value == parts[1]).Select(pair => pair.Key).ToList())
+                    {
+                        _sessions.Remove(old);
+                    }
+                    _sessions[sid] = ok ? parts[1] : null;
+                    Monitor.PulseAll(_lock);
+                }
                 Console.WriteLine(ok ? "agent signed in as {0}" : "sign-in of {0} refused", parts.Length == 3 ? parts[1] : "?");
                 return new XElement(HttpBind + "body", ok ? new XElement(Sasl + "success") : new XElement(Sasl + "failure", new XElement(Sasl + "not-authorized")));
             }
@@ -262,9 +271,13 @@ namespace Supervisor
             DateTime end = DateTime.UtcNow.AddSeconds(body.HasElements ? 0 : WaitSeconds);
             lock (_lock)
             {
-                while (_outgoing.Count == 0 && DateTime.UtcNow < end && _listener.IsListening)
+                while (_outgoing.Count == 0 && DateTime.UtcNow < end && _listener.IsListening && _sessions.ContainsKey(sid))
                 {
                     Monitor.Wait(_lock, TimeSpan.FromMilliseconds(500));
+                }
+                if (!_sessions.ContainsKey(sid))
+                {
+                    return new XElement(HttpBind + "body", new XAttribute("type", "terminate"), new XAttribute("condition", "item-not-found"));
                 }
                 while (_outgoing.Count > 0)
                 {
