@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using dradaria.agent.framework.util;
 using Microsoft.Win32;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static ReactiveManagement.Tests.AgentHarness;
@@ -38,7 +39,12 @@ namespace ReactiveManagement.Tests
 
         static JArray List(string feature)
         {
-            return (JArray)Extended(Request(feature, "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}"))["Data"];
+            return (JArray)Parse(Request(feature, "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}").ExtendedResponse)["Data"];
+        }
+
+        static JToken Parse(string json)
+        {
+            return JToken.ReadFrom(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
         }
 
         static JToken Item(JArray list, string field, string value)
@@ -51,6 +57,12 @@ namespace ReactiveManagement.Tests
             string globals = userSid == null ? "[]" : new JArray(new JObject { ["paramName"] = "UserSID", ["paramValue"] = userSid }).ToString();
             string json = "{'globalParameters':" + globals + ",'targets':[" + new JObject { ["targetId"] = target } + "]}";
             return Results(Request(feature, action, json)).Single();
+        }
+
+        static void Done(string action, string target, string userSid = null)
+        {
+            JToken result = Act("StartupController", action, target, userSid);
+            Assert.True("Completed" == (string)result["status"], (string)result["statusDetail"]);
         }
 
         static void Patches(params string[] keyVersion)
@@ -75,6 +87,7 @@ namespace ReactiveManagement.Tests
         [Fact]
         public void ApplicationListShowsVisibleApplicationsWithTheirDetailsAndUpdateLink()
         {
+            StartupFolder(); // the user's profile
             Patches("I5EDITOR", "1.2.30");
             Values(Uninstall + "i5Editor", "DisplayName", "i5 Editor", "Publisher", "i5 Corp", "DisplayVersion", " 1.02.0030", "EstimatedSize", 2048,
                 "InstallDate", "20130304", "QuietUninstallString", "i5 /S");
@@ -149,7 +162,7 @@ namespace ReactiveManagement.Tests
             Values(Sid + @"\" + Run, "i5UserRun", "/opt/i5/user.exe");
             File.WriteAllText(Path.Combine(StartupFolder(), "i5Note.lnk"), "i5");
 
-            JToken response = Extended(Request("StartupController", "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}"));
+            JToken response = Parse(Request("StartupController", "List", "{'globalParameters':[],'targets':[{'targetId':'local'}]}").ExtendedResponse);
             JArray list = (JArray)response["Data"];
 
             Assert.Equal("True", (string)response["Property"][0]["propertyValue"]);
@@ -168,6 +181,7 @@ namespace ReactiveManagement.Tests
         public void Windows8DisableAndEnableWriteStartupApprovedData(string id, string runKey, string approvedKey)
         {
             string name = id.Split('|')[2];
+            Key(approvedKey.Substring(0, approvedKey.IndexOf(@"\StartupApproved"))).Close(); // Explorer, as on every Windows
             if (runKey == null)
             {
                 File.WriteAllText(Path.Combine(StartupFolder(), name), "i5");
@@ -177,11 +191,11 @@ namespace ReactiveManagement.Tests
                 Values(runKey, name, "/opt/i5/" + name + ".exe");
             }
 
-            Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", id)["status"]);
+            Done("DisableStartup", id);
             byte[] disabled = (byte[])Key(approvedKey).GetValue(name);
             JToken item = Item(List("StartupController"), "applicationID", id);
             Assert.Equal("Failed", (string)Act("StartupController", "DisableStartup", id)["status"]);
-            Assert.Equal("Completed", (string)Act("StartupController", "EnableStartup", id)["status"]);
+            Done("EnableStartup", id);
 
             Assert.Equal(new byte[] { 3, 0, 0, 0 }, disabled.Take(4));
             DateTime disabledAt = new DateTime(BitConverter.ToInt64(disabled, 4) + new DateTime(1600, 12, 31, 20, 0, 0).Ticks);
@@ -195,6 +209,7 @@ namespace ReactiveManagement.Tests
         [Fact]
         public void Windows7DisableAndEnableGoThroughMSConfigKeysAndTheBackupFile()
         {
+            var server = Server; // the harness sets WINDOWS_HOST_STATE
             string version = WindowsHost.MachineState.Change(root => SetVersion(root, "6.1.7601"));
             try
             {
@@ -203,9 +218,9 @@ namespace ReactiveManagement.Tests
                 string file = Path.Combine(StartupFolder(), "i5W7.lnk");
                 File.WriteAllText(file, "i5 shortcut");
 
-                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", "All Users|64|i5W7Run")["status"]);
-                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", Sid + "|64|i5W7User")["status"]);
-                Assert.Equal("Completed", (string)Act("StartupController", "DisableStartup", Sid + "|00|i5W7.lnk")["status"]);
+                Done("DisableStartup", "All Users|64|i5W7Run");
+                Done("DisableStartup", Sid + "|64|i5W7User");
+                Done("DisableStartup", Sid + "|00|i5W7.lnk");
 
                 Assert.Null(Key(Run).GetValue("i5W7Run"));
                 Assert.False(File.Exists(file));
@@ -220,7 +235,7 @@ namespace ReactiveManagement.Tests
                 Assert.All(disabled, i => Assert.False((bool)i["enabled"]));
                 Assert.StartsWith(Sid + "|00|", (string)disabled[2]["applicationID"]);
 
-                Assert.All(disabled, i => Assert.Equal("Completed", (string)Act("StartupController", "EnableStartup", (string)i["applicationID"], Sid)["status"]));
+                Assert.All(disabled, i => Done("EnableStartup", (string)i["applicationID"], Sid));
                 Assert.Equal("/opt/i5/w7.exe", Key(Run).GetValue("i5W7Run"));
                 Assert.Equal("/opt/i5/w7user.exe", Key(Sid + @"\" + Run).GetValue("i5W7User"));
                 Assert.Equal("i5 shortcut", File.ReadAllText(file));

@@ -383,7 +383,7 @@ namespace dradaria.agent.ReactiveManagement
                     if (IsFileInFolder(filepath, startupFolder) && File.Exists(filepath))
                     {
                         folder.regKey = REGKEY_STARTUPFOLDER;
-                        folder.regKeyName = filepath.Replace(Path.DirectorySeparatorChar, '^');
+                        folder.regKeyName = filepath.Replace('\\', '^').Replace(Path.DirectorySeparatorChar, '^');
                         if (result[0] == ALLUSERS)
                         {
                             // vista and win7 share same value of All Users startup folder.
@@ -1109,7 +1109,7 @@ namespace dradaria.agent.ReactiveManagement
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
-                xmlDoc.Load(xmlFile);
+                xmlDoc.LoadXml(File.ReadAllText(xmlFile));
 
                 XmlElement root = xmlDoc.DocumentElement;
                 if (root == null)
