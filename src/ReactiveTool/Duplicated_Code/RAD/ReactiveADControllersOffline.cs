@@ -231,7 +231,7 @@ namespace dradaria.agent.ReactiveManagement
                 if (userAccountControlFlagsStr != null && Int32.TryParse(userAccountControlFlagsStr, out userAccountControlFlags))
                 {
                     _vDomainUser.PasswordNeverExpires = Convert.ToBoolean(userAccountControlFlags & UF_DONT_EXPIRE_PASSWD);
-                    _vDomainUser.CantChangePassword = !Convert.ToBoolean(userAccountControlFlags & UF_PASSWD_CANT_CHANGE);
+                    _vDomainUser.CantChangePassword = Convert.ToBoolean(userAccountControlFlags & UF_PASSWD_CANT_CHANGE);
                     _vDomainUser.AccountDisabled = Convert.ToBoolean(userAccountControlFlags & UF_ACCOUNTDISABLE);
                     _vDomainUser.AccountLocked = Convert.ToBoolean(userAccountControlFlags & UF_LOCKOUT);
                 }
