@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static ReactiveManagement.Tests.AgentHarness;
@@ -14,6 +15,26 @@ namespace ReactiveManagement.Tests
         private const string Domain = "corp.example.com";
         private const string Users = ",CN=Users,DC=corp,DC=example,DC=com";
         private static readonly Random Rid = new Random();
+
+        [Fact]
+        public void UserListShowsTheProfilesWhenTheSessionsCannotBeRead()
+        {
+            var server = Server;
+            string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 8), sid = "S-1-5-21-5-5-5-" + Rid.Next(2000, 1000000);
+            using (RegistryKey profiles = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
+            {
+                profiles.CreateSubKey("S-1-5-19").SetValue("ProfileImagePath", @"C:\Windows\ServiceProfiles\LocalService");
+                profiles.CreateSubKey(sid).SetValue("ProfileImagePath", @"C:\Users\" + name);
+            }
+
+            var response = Request("UserListController", "List", "{'globalParameters':[],'targets':[{'targetId':'localhost'}]}");
+
+            Assert.Equal("Completed", response.Status);
+            JToken users = Extended(response)["Data"];
+            Assert.Equal(name, (string)users.Single(u => (string)u["userSID"] == sid)["userName"]);
+            Assert.Equal("LocalService", (string)users.Single(u => (string)u["userSID"] == "S-1-5-19")["userName"]);
+            Assert.All(users, u => Assert.False((bool)u["isLogin"]));
+        }
 
         [Theory]
         [InlineData(false)]

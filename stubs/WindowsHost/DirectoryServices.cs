@@ -119,7 +119,7 @@ namespace WindowsHost
             return value;
         }
 
-        /// <summary>Whether properties answer an LDAP filter: (&amp;…), (|…), (!…), (attr=value) with * wildcards.</summary>
+        /// <summary>Whether properties answer an LDAP filter: (&amp;…), (|…), (attr=value) with * wildcards.</summary>
         public static bool Matches(Dictionary<string, object[]> properties, string filter)
         {
             int position = 0;
@@ -140,11 +140,6 @@ namespace WindowsHost
                     bool match = Matches(properties, filter, ref position);
                     result = op == '&' ? result && match : result || match;
                 }
-            }
-            else if (op == '!')
-            {
-                position++;
-                result = !Matches(properties, filter, ref position);
             }
             else
             {
