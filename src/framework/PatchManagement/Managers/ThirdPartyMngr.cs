@@ -14,7 +14,7 @@ namespace dradaria.agent.framework.PatchManagement.Managers
     {
         private static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(ThirdPartyMngr)));
 
-        public static readonly string PatchFileName = "ThirdPartyPatches.xml";
+        private const string PatchFileName = "ThirdPartyPatches.xml";
 
         public static ThirdPartyMngr Instance { get; } = new ThirdPartyMngr();
 
