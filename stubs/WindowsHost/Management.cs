@@ -12,7 +12,7 @@ using WindowsHost;
 
 namespace System.Management
 {
-    public class ManagementScope
+    public partial class ManagementScope
     {
         public ManagementScope(string path) { Path = path; }
         public string Path { get; private set; }
