@@ -70,7 +70,6 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     startInfo.Password.AppendChar(c);
                 }
-                startInfo.LoadUserProfile = true;
             }
 
             using (Process process = Process.Start(startInfo))
