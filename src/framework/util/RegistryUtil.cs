@@ -85,25 +85,28 @@ namespace dradaria.agent.framework.util
             return string.Format("Key {0} does not exist.", key);
         }
 
-        public static bool GetValueData(string key, string valueName, ref RegistryValueKind kind, ref object data, ref string msg)
+        /// <summary>
+        /// Opens the key, runs act on it and closes the key (after running close, when given): act returns null
+        /// when it is done, or else its message. On a missing key, act's message or an exception, msg takes the
+        /// message and the answer is false; otherwise msg is left as it is.
+        /// </summary>
+        private static bool ActOnKey(string key, bool writable, ref string msg, Func<RegistryKey, string> act, Action close = null)
         {
             RegistryKey regKey = null;
             try
             {
-                regKey = OpenKey(key, false);
+                regKey = OpenKey(key, writable);
                 if (regKey == null)
                 {
                     msg = NotExist(key);
                     return false;
                 }
-                data = regKey.GetValue(valueName);
-                if (data == null)
+                string error = act(regKey);
+                if (error != null)
                 {
-                    kind = RegistryValueKind.None;
-                    msg = string.Format("Value {0} does not exist in key {1}.", valueName, key);
+                    msg = error;
                     return false;
                 }
-                kind = regKey.GetValueKind(valueName);
                 return true;
             }
             catch (Exception ex)
@@ -113,56 +116,58 @@ namespace dradaria.agent.framework.util
             }
             finally
             {
+                if (close != null)
+                {
+                    close();
+                }
                 CloseKey(regKey);
+            }
+        }
+
+        public static bool GetValueData(string key, string valueName, ref RegistryValueKind kind, ref object data, ref string msg)
+        {
+            // a lambda cannot use the ref parameters: it fills these, given back however the call ends
+            RegistryValueKind valueKind = kind;
+            object valueData = data;
+            try
+            {
+                return ActOnKey(key, false, ref msg, regKey =>
+                {
+                    valueData = regKey.GetValue(valueName);
+                    if (valueData == null)
+                    {
+                        valueKind = RegistryValueKind.None;
+                        return string.Format("Value {0} does not exist in key {1}.", valueName, key);
+                    }
+                    valueKind = regKey.GetValueKind(valueName);
+                    return null;
+                });
+            }
+            finally
+            {
+                kind = valueKind;
+                data = valueData;
             }
         }
 
         public static string[] GetSubKeys(string key, ref string msg)
         {
-            RegistryKey regKey = null;
-            try
+            string[] names = null;
+            return ActOnKey(key, false, ref msg, regKey =>
             {
-                regKey = OpenKey(key, false);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return null;
-                }
-                return regKey.GetSubKeyNames();
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
+                names = regKey.GetSubKeyNames();
                 return null;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+            }) ? names : null;
         }
 
         public static string[] GetValueNames(string key, ref string msg)
         {
-            RegistryKey regKey = null;
-            try
+            string[] names = null;
+            return ActOnKey(key, false, ref msg, regKey =>
             {
-                regKey = OpenKey(key, false);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return null;
-                }
-                return regKey.GetValueNames();
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
+                names = regKey.GetValueNames();
                 return null;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+            }) ? names : null;
         }
 
         /// <summary>The SIDs of the user profiles (ProfileList); an empty list when there are none.</summary>
@@ -184,26 +189,7 @@ namespace dradaria.agent.framework.util
         public static bool KeyExists(string key, out string msg)
         {
             msg = null;
-            RegistryKey regKey = null;
-            try
-            {
-                regKey = OpenKey(key, false);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
-                return true;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return false;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+            return ActOnKey(key, false, ref msg, regKey => null);
         }
 
         /// <summary>
@@ -212,39 +198,21 @@ namespace dradaria.agent.framework.util
         /// </summary>
         public static bool CreateKey(string key, string subKey, bool openExisting, ref string msg)
         {
-            RegistryKey regKey = null;
             RegistryKey newKey = null;
-            try
+            return ActOnKey(key, true, ref msg, regKey =>
             {
-                regKey = OpenKey(key, true);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
                 subKey = subKey.Trim('\\');
                 if (!openExisting)
                 {
                     newKey = regKey.OpenSubKey(subKey);
                     if (newKey != null)
                     {
-                        msg = string.Format("Key {0} already exists in key {1}.", subKey, key);
-                        return false;
+                        return string.Format("Key {0} already exists in key {1}.", subKey, key);
                     }
                 }
                 newKey = regKey.CreateSubKey(subKey);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return false;
-            }
-            finally
-            {
-                CloseKey(newKey);
-                CloseKey(regKey);
-            }
+                return null;
+            }, () => CloseKey(newKey));
         }
 
         public static bool DeleteKey(string key, string subKey, ref string msg)
@@ -382,135 +350,76 @@ namespace dradaria.agent.framework.util
         public static bool CreateValue(string key, string valueName, string valueKindName, string valueData, bool overwrite, out string msg)
         {
             msg = null;
-            RegistryKey regKey = null;
+            RegistryValueKind kind;
             try
             {
-                RegistryValueKind kind = (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind), valueKindName, true);
-                regKey = OpenKey(key, true);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
-                if (!overwrite && regKey.GetValue(valueName) != null)
-                {
-                    msg = string.Format("Value {0} already exists in key {1}.", valueName, key);
-                    return false;
-                }
-                regKey.SetValue(valueName, ConvertValueData(kind, valueData), kind);
-                return true;
+                // the kind is parsed before the key is opened
+                kind = (RegistryValueKind)Enum.Parse(typeof(RegistryValueKind), valueKindName, true);
             }
             catch (Exception ex)
             {
                 msg = ex.Message;
                 return false;
             }
-            finally
+            return ActOnKey(key, true, ref msg, regKey =>
             {
-                CloseKey(regKey);
-            }
+                if (!overwrite && regKey.GetValue(valueName) != null)
+                {
+                    return string.Format("Value {0} already exists in key {1}.", valueName, key);
+                }
+                regKey.SetValue(valueName, ConvertValueData(kind, valueData), kind);
+                return null;
+            });
         }
 
         /// <summary>Sets the data of an existing value, keeping its kind.</summary>
         public static bool SetValueData(string key, string valueName, string valueData, out string msg)
         {
             msg = null;
-            RegistryKey regKey = null;
-            try
+            return ActOnKey(key, true, ref msg, regKey =>
             {
-                regKey = OpenKey(key, true);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
                 if (regKey.GetValue(valueName) == null)
                 {
-                    msg = string.Format("Value {0} does not exist in key {1}.", valueName, key);
-                    return false;
+                    return string.Format("Value {0} does not exist in key {1}.", valueName, key);
                 }
                 RegistryValueKind kind = regKey.GetValueKind(valueName);
                 regKey.SetValue(valueName, ConvertValueData(kind, valueData), kind);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return false;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+                return null;
+            });
         }
 
         public static bool DeleteValue(string key, string valueName, out string msg)
         {
             msg = null;
-            RegistryKey regKey = null;
-            try
+            return ActOnKey(key, true, ref msg, regKey =>
             {
-                regKey = OpenKey(key, true);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
                 if (regKey.GetValue(valueName) == null)
                 {
-                    msg = string.Format("Value {0} does not exist in key {1}.", valueName, key);
-                    return false;
+                    return string.Format("Value {0} does not exist in key {1}.", valueName, key);
                 }
                 regKey.DeleteValue(valueName);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return false;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+                return null;
+            });
         }
 
         public static bool RenameValue(string key, string valueName, string newValueName, out string msg)
         {
             msg = null;
-            RegistryKey regKey = null;
-            try
+            return ActOnKey(key, true, ref msg, regKey =>
             {
-                regKey = OpenKey(key, true);
-                if (regKey == null)
-                {
-                    msg = NotExist(key);
-                    return false;
-                }
                 object data = regKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 if (data == null)
                 {
-                    msg = string.Format("Value {0} does not exist in key {1}.", valueName, key);
-                    return false;
+                    return string.Format("Value {0} does not exist in key {1}.", valueName, key);
                 }
                 if (regKey.GetValue(newValueName) != null)
                 {
-                    msg = string.Format("Value {0} already exists in key {1}.", newValueName, key);
-                    return false;
+                    return string.Format("Value {0} already exists in key {1}.", newValueName, key);
                 }
                 regKey.SetValue(newValueName, data, regKey.GetValueKind(valueName));
                 regKey.DeleteValue(valueName);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                msg = ex.Message;
-                return false;
-            }
-            finally
-            {
-                CloseKey(regKey);
-            }
+                return null;
+            });
         }
 
         /// <summary>
