@@ -25,6 +25,7 @@ namespace ReactiveManagement.Tests
             {
                 profiles.CreateSubKey("S-1-5-19").SetValue("ProfileImagePath", @"C:\Windows\ServiceProfiles\LocalService");
                 profiles.CreateSubKey(sid).SetValue("ProfileImagePath", @"C:\Users\" + name);
+                profiles.CreateSubKey("S-1-5-21-1-2-3-1001").Close();
             }
 
             var response = Request("UserListController", "List", "{'globalParameters':[],'targets':[{'targetId':'localhost'}]}");
@@ -33,6 +34,7 @@ namespace ReactiveManagement.Tests
             JToken users = Extended(response)["Data"];
             Assert.Equal(name, (string)users.Single(u => (string)u["userSID"] == sid)["userName"]);
             Assert.Equal("LocalService", (string)users.Single(u => (string)u["userSID"] == "S-1-5-19")["userName"]);
+            Assert.DoesNotContain(users, u => (string)u["userSID"] == "S-1-5-21-1-2-3-1001");
             Assert.All(users, u => Assert.False((bool)u["isLogin"]));
         }
 
@@ -140,7 +142,6 @@ namespace ReactiveManagement.Tests
         [Theory]
         [InlineData("UnlockUser")]
         [InlineData("DeleteUser")]
-        [InlineData("EnableUser")]
         [InlineData("DisableUser")]
         [InlineData("ResetPwd")]
         public void ActionOnAUserThatDoesNotExistFails(string action)

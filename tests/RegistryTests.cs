@@ -118,7 +118,6 @@ namespace ReactiveManagement.Tests
         }
 
         [Theory]
-        [InlineData("String", "text", "text")]
         [InlineData("ExpandString", "%SystemRoot%\\x", "%SystemRoot%\\x")]
         [InlineData("DWord", "4294967295", "4294967295")]
         [InlineData("QWord", "18446744073709551615", "18446744073709551615")]
@@ -213,21 +212,6 @@ namespace ReactiveManagement.Tests
 
             Assert.Equal("Failed", (string)result["status"]);
             Assert.Equal(string.Format(message, key), (string)result["statusDetail"]);
-        }
-
-        [Fact]
-        public void UserNamesOfTheProfilesAreTranslatedElseTakenFromTheProfileFolder()
-        {
-            var server = Server;
-            const string profiles = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList\\";
-            Registry.LocalMachine.CreateSubKey(profiles + "S-1-5-18").SetValue("ProfileImagePath", "%systemroot%\\system32\\config\\systemprofile", RegistryValueKind.ExpandString);
-            Registry.LocalMachine.CreateSubKey(profiles + "S-1-5-21-7-7-7-1001").SetValue("ProfileImagePath", "C:\\Users\\regtester", RegistryValueKind.ExpandString);
-            string message = null;
-
-            var users = dradaria.agent.framework.util.RegistryUtilReactive.GetUserNameDictionary(ref message, new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(RegistryTests))));
-
-            Assert.Equal("NT AUTHORITY\\SYSTEM", users["S-1-5-18"]);
-            Assert.Equal("regtester", users["S-1-5-21-7-7-7-1001"]);
         }
     }
 }

@@ -689,7 +689,8 @@ namespace dradaria.agent.framework.util
                 {
                     RegistryValueKind kind = RegistryValueKind.None;
                     object data = null;
-                    if (GetValueData(REGKEY_PROFILELIST + "\\" + sid, "ProfileImagePath", ref kind, ref data, ref msg))
+                    string profileMessage = null;
+                    if (GetValueData(REGKEY_PROFILELIST + "\\" + sid, "ProfileImagePath", ref kind, ref data, ref profileMessage))
                     {
                         string profilePath = data.ToString().TrimEnd('\\');
                         name = profilePath.Substring(profilePath.LastIndexOf('\\') + 1);
