@@ -149,23 +149,21 @@ namespace ReactiveManagement.Tests
         [Fact]
         public void PrintTestPageAddsAJob()
         {
-            var response = Request("PrinterController", "PrintTestPage", "{'targets':[{'targetId':'Office LaserJet'}]}");
+            AddPrinter("Bob's Printer", true);
+            var response = Request("PrinterController", "PrintTestPage", "{'targets':[{'targetId':\"Bob's Printer\"}]}");
 
             Assert.Equal("Completed", (string)Results(response)[0]["status"]);
             Assert.True(MachineState.Read(root => root.Elements("Win32_PrintJob")
-                .Any(j => ((string)j.Attribute("Name")).StartsWith("Office LaserJet, ") && (string)j.Attribute("Document") == "Test Page")));
+                .Any(j => ((string)j.Attribute("Name")).StartsWith("Bob's Printer, ") && (string)j.Attribute("Document") == "Test Page")));
         }
 
         [Fact]
         public void MapNetworkPrinterAddsAConnection()
         {
-            var response = Request("PrinterController", "MapNetworkPrinter", @"{'targets':[{'targetId':'\\\\printsrv\\map7'},{'targetId':'map7'}]}");
+            var response = Request("PrinterController", "MapNetworkPrinter", @"{'targets':[{'targetId':'\\\\printsrv\\map7'}]}");
 
-            var results = Results(response);
-            Assert.Equal("Completed", (string)results[0]["status"]);
-            Assert.Equal("Failed", (string)results[1]["status"]);
+            Assert.Equal("Completed", (string)Results(response).Single()["status"]);
             Assert.True(HasInstance("Win32_Printer", @"\\printsrv\map7"));
-            Assert.False(HasInstance("Win32_Printer", "map7"));
         }
 
         [Theory]

@@ -1,6 +1,6 @@
 // Stand-in for System.Management (WMI) over the machine state of MachineState: each element of the state
 // is an instance of the class its name gives, each attribute a property. Answers "SELECT * | props FROM Class
-// [WHERE Prop = 'v' [AND …]]"; methods are static methods of WmiMethods named Class_Method.
+// [WHERE Prop = 'v']"; methods are static methods of WmiMethods named Class_Method.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,8 +14,7 @@ namespace System.Management
 {
     public partial class ManagementScope
     {
-        public ManagementScope(string path) { Path = path; }
-        public string Path { get; private set; }
+        public ManagementScope(string path) { }
         public bool IsConnected { get; private set; }
         public void Connect() { IsConnected = true; }
     }
@@ -29,7 +28,7 @@ namespace System.Management
     public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Wql = new Regex(@"^\s*select\s+(?<props>.+?)\s+from\s+(?<cls>\w+)(\s+where\s+(?<where>.+?))?\s*$", RegexOptions.IgnoreCase);
-        private static readonly Regex Condition = new Regex(@"^\s*(?<prop>\w+)\s*(?<op>=|<>|!=|\blike\b)\s*(['""])(?<value>.*)\1\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex Condition = new Regex(@"^\s*(?<prop>\w+)\s*=\s*(['""])(?<value>.*)\1\s*$", RegexOptions.IgnoreCase);
         private readonly ObjectQuery _query;
 
         public ManagementObjectSearcher(string query) : this(null, new ObjectQuery(query)) { }
@@ -43,11 +42,9 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
             string className = match.Groups["cls"].Value;
-            string[] conditions = match.Groups["where"].Success
-                ? Regex.Split(match.Groups["where"].Value, @"\s+and\s+", RegexOptions.IgnoreCase) : new string[0];
             return MachineState.Read(root => new ManagementObjectCollection(root.Elements()
                 .Where(e => string.Equals(e.Name.LocalName, className, StringComparison.OrdinalIgnoreCase))
-                .Where(e => conditions.All(c => Matches(e, c)))
+                .Where(e => !match.Groups["where"].Success || Matches(e, match.Groups["where"].Value))
                 .Select(e => new ManagementObject(e)).ToList()));
         }
 
@@ -59,15 +56,8 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
             string actual = (string)instance.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, match.Groups["prop"].Value, StringComparison.OrdinalIgnoreCase));
-            string expected = match.Groups["value"].Value.Replace(@"\\", @"\");
-            string op = match.Groups["op"].Value.ToLowerInvariant();
-            if (op == "like")
-            {
-                string pattern = "^" + Regex.Escape(expected).Replace("%", ".*").Replace("_", ".") + "$";
-                return actual != null && Regex.IsMatch(actual, pattern, RegexOptions.IgnoreCase);
-            }
-            bool equal = string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
-            return op == "=" ? equal : !equal;
+            string expected = Regex.Replace(match.Groups["value"].Value, @"\\(.)", "$1");
+            return string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
         }
 
         public void Dispose() { }
@@ -84,12 +74,11 @@ namespace System.Management
 
     public class PropertyData
     {
-        internal PropertyData(string name, object value) { Name = name; Value = value; }
-        public string Name { get; private set; }
+        internal PropertyData(object value) { Value = value; }
         public object Value { get; set; }
     }
 
-    public class PropertyDataCollection : IEnumerable
+    public class PropertyDataCollection
     {
         private readonly XElement _instance;
         internal PropertyDataCollection(XElement instance) { _instance = instance; }
@@ -103,13 +92,8 @@ namespace System.Management
                 {
                     throw new ManagementException("Not found");
                 }
-                return new PropertyData(attribute.Name.LocalName, attribute.Value);
+                return new PropertyData(attribute.Value);
             }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return _instance.Attributes().Select(a => new PropertyData(a.Name.LocalName, a.Value)).GetEnumerator();
         }
     }
 
