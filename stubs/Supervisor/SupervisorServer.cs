@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -159,6 +160,10 @@ namespace Supervisor
                     Reply(context, 404, "");
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // a held poll cut by the shutdown
+            }
             catch (Exception ex)
             {
                 Console.Error.WriteLine("Supervisor: {0}", ex.Message);
@@ -195,6 +200,11 @@ namespace Supervisor
             else
             {
                 string name = Path.GetFileName(new System.Net.Mime.ContentDisposition(request.Headers["Content-Disposition"]).FileName);
+                Match encoded = Regex.Match(name, @"^=\?(?<charset>[^?]+)\?B\?(?<text>[^?]*)\?=$", RegexOptions.IgnoreCase);
+                if (encoded.Success)
+                {
+                    name = Encoding.GetEncoding(encoded.Groups["charset"].Value).GetString(Convert.FromBase64String(encoded.Groups["text"].Value));
+                }
                 string folder = Path.Combine(Folder, uuid);
                 Directory.CreateDirectory(folder);
                 string file = Path.GetFullPath(Path.Combine(folder, name));
