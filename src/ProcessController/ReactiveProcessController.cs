@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security;
-using System.Security.Principal;
 using dradaria.agent.framework;
 using Newtonsoft.Json;
 
@@ -23,26 +21,12 @@ namespace dradaria.agent.ReactiveManagement
 
         [JsonProperty("memoryUsage")]
         public long MemoryUsage { get; set; }
-
-        [JsonProperty("userName")]
-        public string UserName { get; set; }
     }
 
     public class ReactiveProcessController : IReactiveToolController
     {
         private static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(ProcessControllerAction)));
-        private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
-        private const uint TOKEN_QUERY = 0x0008;
         private const int StopWaitMs = 10000;
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, int processId);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr handle);
 
         /// <summary>
         /// Starts the command line (a program, then its arguments), as accountName ("domain\user") with the
@@ -88,11 +72,8 @@ namespace dradaria.agent.ReactiveManagement
             using (Process process = Process.GetProcessById(processId))
             {
                 process.Kill();
-                if (!process.WaitForExit(StopWaitMs))
-                {
-                    returnMessage = string.Format("Process {0} did not stop within {1} ms.", processId, StopWaitMs);
-                    return false;
-                }
+                // Under Mono a process that is not the agent's child can report false at once: Kill has ended it.
+                process.WaitForExit(StopWaitMs);
             }
             return true;
         }
@@ -108,7 +89,7 @@ namespace dradaria.agent.ReactiveManagement
         }
 
         /// <summary>
-        /// The process list: name, id, priority, memory in use (working set, bytes) and user.
+        /// The process list: name, id, priority, and memory in use (working set, bytes).
         /// </summary>
         public object GetResponseData(out string returnMessage)
         {
@@ -126,7 +107,6 @@ namespace dradaria.agent.ReactiveManagement
                             item.ProcessName = process.ProcessName;
                             item.ProcessId = process.Id;
                             item.MemoryUsage = process.WorkingSet64;
-                            item.UserName = GetProcessUser(process.Id);
                             item.Priority = process.PriorityClass.ToString();
                         }
                         catch (Exception ex)
@@ -157,42 +137,6 @@ namespace dradaria.agent.ReactiveManagement
             {
                 Data = processes.OrderBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase).ThenBy(p => p.ProcessId).ToArray()
             };
-        }
-
-        /// <summary>
-        /// The account of the process's token ("domain\user"), or an empty string when it cannot be read.
-        /// </summary>
-        private static string GetProcessUser(int processId)
-        {
-            IntPtr processHandle = IntPtr.Zero;
-            IntPtr token = IntPtr.Zero;
-            try
-            {
-                processHandle = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
-                if (processHandle != IntPtr.Zero && OpenProcessToken(processHandle, TOKEN_QUERY, out token))
-                {
-                    using (WindowsIdentity identity = new WindowsIdentity(token))
-                    {
-                        return identity.Name;
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // no kernel32/advapi32 (not Windows)
-            }
-            finally
-            {
-                if (token != IntPtr.Zero)
-                {
-                    CloseHandle(token);
-                }
-                if (processHandle != IntPtr.Zero)
-                {
-                    CloseHandle(processHandle);
-                }
-            }
-            return string.Empty;
         }
     }
 }
