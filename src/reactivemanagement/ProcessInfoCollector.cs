@@ -31,7 +31,12 @@ namespace ProcessInfoCollector
         private List<TopProcessItem> _samples = new List<TopProcessItem>();
         private DateTime _sampleTime = DateTime.MinValue;
 
-        public static ProcessInfoCollector Instance { get; } = new ProcessInfoCollector();
+        private static readonly ProcessInfoCollector instance = new ProcessInfoCollector();
+
+        public static ProcessInfoCollector Instance
+        {
+            get { return instance; }
+        }
 
         public int GetTotalCPUUsage()
         {

@@ -42,7 +42,12 @@ namespace dradaria.agent.framework.util
     {
         private static readonly AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(ApplianceConfig)));
 
-        public static ApplianceConfig Instance { get; } = new ApplianceConfig();
+        private static readonly ApplianceConfig instance = new ApplianceConfig();
+
+        public static ApplianceConfig Instance
+        {
+            get { return instance; }
+        }
 
         public int XmppChunkInKBytes
         {

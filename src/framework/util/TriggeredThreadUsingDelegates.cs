@@ -42,11 +42,17 @@ namespace dradaria.agent.framework.util
         {
             try
             {
-                ExecuteTask?.Invoke(null);
+                if (ExecuteTask != null)
+                {
+                    ExecuteTask(null);
+                }
             }
             catch (Exception ex)
             {
-                Logger?.ErrorFormat("{0}: task failed: {1}", _name, ex.Message);
+                if (Logger != null)
+                {
+                    Logger.ErrorFormat("{0}: task failed: {1}", _name, ex.Message);
+                }
             }
             _stopEvent.WaitOne();
         }

@@ -26,7 +26,12 @@ namespace dradaria.agent.framework.xmpp
         private volatile bool _polling;
         private Thread _pollThread;
 
-        public static HttpBindClient Instance { get; } = new HttpBindClient();
+        private static readonly HttpBindClient instance = new HttpBindClient();
+
+        public static HttpBindClient Instance
+        {
+            get { return instance; }
+        }
 
         /// <summary>The signed-in user; null until the sign-in succeeds.</summary>
         public string XMPPUserName { get; private set; }
@@ -130,7 +135,10 @@ namespace dradaria.agent.framework.xmpp
             }
             foreach (XElement stanza in body.Elements().ToList())
             {
-                StanzaReceived?.Invoke(stanza);
+                if (StanzaReceived != null)
+                {
+                    StanzaReceived(stanza);
+                }
             }
         }
 

@@ -45,7 +45,12 @@ namespace dradaria.agent.framework.xmpp
         private const string RequestSubject = "ApplianceActionRequest";
         private static readonly AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(ReactiveManagerXMPP)));
 
-        public static ReactiveManagerXMPP Instance { get; } = new ReactiveManagerXMPP();
+        private static readonly ReactiveManagerXMPP instance = new ReactiveManagerXMPP();
+
+        public static ReactiveManagerXMPP Instance
+        {
+            get { return instance; }
+        }
 
         private ReactiveManagerXMPP()
         {

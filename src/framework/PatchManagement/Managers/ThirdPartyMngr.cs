@@ -16,7 +16,12 @@ namespace dradaria.agent.framework.PatchManagement.Managers
 
         private const string PatchFileName = "ThirdPartyPatches.xml";
 
-        public static ThirdPartyMngr Instance { get; } = new ThirdPartyMngr();
+        private static readonly ThirdPartyMngr instance = new ThirdPartyMngr();
+
+        public static ThirdPartyMngr Instance
+        {
+            get { return instance; }
+        }
 
         public List<ThirdPartyPatch> GetAvailablePatchesForReactive()
         {
