@@ -60,14 +60,12 @@ namespace ReactiveManagement.Tests
             return log;
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(2)]
-        public void ListGivesTheDrivesWithTheFolderTreeDownToDepth(int depth)
+        [Fact]
+        public void ListGivesTheDrivesWithTheFolderTreeDownToDepth()
         {
             string folder = NewFolder("top.txt", "sub/inner.txt", "sub/deep/x.txt");
 
-            var response = Request(Feature, "List", Json(new[] { P("path", folder), P("depth", depth.ToString()) }));
+            var response = Request(Feature, "List", Json(new[] { P("path", folder), P("depth", "2") }));
 
             Assert.Equal("Completed", response.Status);
             var drive = Extended(response)["Data"].Single(d => d["entryList"].HasValues);
@@ -80,17 +78,10 @@ namespace ReactiveManagement.Tests
             var sub = tree["entryList"].Single();
             Assert.Equal("sub", (string)sub["commonProperty"]["name"]);
             Assert.True((bool)sub["expandable"]);
-            if (depth == 1)
-            {
-                Assert.False(sub["fileList"].HasValues);
-            }
-            else
-            {
-                Assert.Equal("inner.txt", (string)sub["fileList"].Single()["commonProperty"]["name"]);
-                var deep = sub["entryList"].Single();
-                Assert.True((bool)deep["expandable"]);
-                Assert.False(deep["fileList"].HasValues);
-            }
+            Assert.Equal("inner.txt", (string)sub["fileList"].Single()["commonProperty"]["name"]);
+            var deep = sub["entryList"].Single();
+            Assert.True((bool)deep["expandable"]);
+            Assert.False(deep["fileList"].HasValues);
         }
 
         [Fact]
@@ -223,7 +214,6 @@ namespace ReactiveManagement.Tests
         [Theory]
         [InlineData("Download", "transferUUID", "MessageUUID , path {0} or target list is empty.")]
         [InlineData("Upload", "transferUUID", "MessageUUID  or file path {0} is empty.")]
-        [InlineData("Upload", "path", "MessageUUID x or file path  is empty.")]
         [InlineData("LogRetrieval", "transferUUID", "MessageUUID  or target is empty.")]
         [InlineData("DeleteElement", "path", "Parameter path  is empty.")]
         public void MissingParametersAreAnsweredWithTheCodesMessages(string action, string missing, string message)

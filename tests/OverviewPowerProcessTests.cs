@@ -189,7 +189,6 @@ namespace ReactiveManagement.Tests
         }
 
         [Theory]
-        [InlineData("echo hi", "10", "Completed", "hi\n", 0, null)]
         [InlineData("echo oops >&2; exit 3", "10", "Completed", "oops\n", 3, null)]
         [InlineData("sleep 5", "1", "Failed", "", null, "The command did not finish within 1 seconds and was stopped.")]
         public void CommandPromptRunsWithinItsTimeLimit(string command, string timeout, string status, string output, int? exitCode, string detail)

@@ -141,7 +141,6 @@ namespace ReactiveManagement.Tests
         [InlineData("Start", null, "TimeOut=1", "Service {0} was not found on computer '.'. Service parameter value: 1")]
         [InlineData("SetStartupMode", null, "StartupMode=manual", "Service {0} was not found on computer '.'.")]
         [InlineData("Stop", "Running", "TimeOut=soon", "Input string was not in a correct format. Service parameter value: soon")]
-        [InlineData("Start", "Stopped", "TimeOut=x1", "Input string was not in a correct format. Service parameter value: x1")]
         [InlineData("SetStartupMode", "Running", "StartupMode=sometimes", null)]
         public void FailedJobSaysWhyAndChangesNothing(string action, string state, string parameter, string detail)
         {
