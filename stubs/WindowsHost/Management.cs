@@ -42,21 +42,21 @@ namespace System.Management
                 throw new ManagementException("Invalid query");
             }
             string className = match.Groups["cls"].Value;
-            return MachineState.Read(root => new ManagementObjectCollection(root.Elements()
-                .Where(e => string.Equals(e.Name.LocalName, className, StringComparison.OrdinalIgnoreCase))
-                .Where(e => !match.Groups["where"].Success || Matches(e, match.Groups["where"].Value))
-                .Select(e => new ManagementObject(e)).ToList()));
-        }
-
-        private static bool Matches(XElement instance, string condition)
-        {
-            Match match = Condition.Match(condition);
-            if (!match.Success)
+            Match condition = Condition.Match(match.Groups["where"].Value);
+            if (match.Groups["where"].Success && !condition.Success)
             {
                 throw new ManagementException("Invalid query");
             }
-            string actual = (string)instance.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, match.Groups["prop"].Value, StringComparison.OrdinalIgnoreCase));
-            string expected = Regex.Replace(match.Groups["value"].Value, @"\\(.)", "$1");
+            string expected = Regex.Replace(condition.Groups["value"].Value, @"\\(.)", "$1");
+            return MachineState.Read(root => new ManagementObjectCollection(root.Elements()
+                .Where(e => string.Equals(e.Name.LocalName, className, StringComparison.OrdinalIgnoreCase))
+                .Where(e => !condition.Success || Matches(e, condition.Groups["prop"].Value, expected))
+                .Select(e => new ManagementObject(e)).ToList()));
+        }
+
+        private static bool Matches(XElement instance, string property, string expected)
+        {
+            string actual = (string)instance.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, property, StringComparison.OrdinalIgnoreCase));
             return string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
         }
 
