@@ -247,6 +247,11 @@ namespace dradaria.agent.framework.util
             List<PrinterData> printerDataList = new List<PrinterData>();
             string msg = null;
             Dictionary<string, string> users = RegistryUtilReactive.GetUserNameDictionary(ref msg, logger);
+            Dictionary<string, List<string>> connections = new Dictionary<string, List<string>>();
+            foreach (string sid in users.Keys)
+            {
+                connections[sid] = GetUserConnections(sid, logger);
+            }
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
             {
                 foreach (ManagementObject printer in searcher.Get())
@@ -266,21 +271,21 @@ namespace dradaria.agent.framework.util
                     printerData.ExtendedStatus = Convert.ToInt32(printer["ExtendedPrinterStatus"]);
                     printerData.NumberOfPrintJobs = GetJobObjects(printerData.Name).Count;
                     GetDriverDetails(printerData);
-                    printerData.UserAccounts = GetUserAccounts(printerData, users, logger);
+                    printerData.UserAccounts = GetUserAccounts(printerData, users, connections);
                     printerDataList.Add(printerData);
                 }
             }
             // the users' network connections that this account does not see through WMI
-            foreach (string sid in users.Keys)
+            foreach (List<string> userConnections in connections.Values)
             {
-                foreach (string connection in GetUserConnections(sid, logger))
+                foreach (string connection in userConnections)
                 {
                     if (!printerDataList.Exists(p => string.Compare(p.Name, connection, true) == 0))
                     {
                         PrinterData printerData = new PrinterData();
                         printerData.Name = connection;
                         printerData.ServerPath = connection.Substring(0, connection.LastIndexOf('\\'));
-                        printerData.UserAccounts = GetUserAccounts(printerData, users, logger);
+                        printerData.UserAccounts = GetUserAccounts(printerData, users, connections);
                         printerDataList.Add(printerData);
                     }
                 }
@@ -296,13 +301,13 @@ namespace dradaria.agent.framework.util
         }
 
         /// <summary>Every user for a local printer, the users who have the connection for a network one.</summary>
-        private static List<UserAccount> GetUserAccounts(PrinterData printerData, Dictionary<string, string> users, AgentLog logger)
+        private static List<UserAccount> GetUserAccounts(PrinterData printerData, Dictionary<string, string> users, Dictionary<string, List<string>> connections)
         {
             List<UserAccount> userAccounts = new List<UserAccount>();
             foreach (KeyValuePair<string, string> user in users)
             {
                 string msg = null;
-                if (!printerData.IsLocal && !GetUserConnections(user.Key, logger).Exists(p => string.Compare(p, printerData.Name, true) == 0))
+                if (!printerData.IsLocal && !connections[user.Key].Exists(p => string.Compare(p, printerData.Name, true) == 0))
                 {
                     continue;
                 }
