@@ -132,6 +132,18 @@ namespace ReactiveManagement.Tests
             Assert.Equal(@"Cannot silently uninstall application HKEY_LOCAL_MACHINE\" + Uninstall + "i5Fixed or it was uninstalled.", (string)kept["statusDetail"]);
         }
 
+        [Theory]
+        [InlineData("\"sh\" -c \"exit 4\"")]
+        [InlineData("sh -c \"exit 4\"")]
+        public void UninstallRunsAQuotedProgramOrOneWithDashArguments(string command)
+        {
+            Values(Uninstall + "i5Dashed", "DisplayName", "i5 Dashed", "QuietUninstallString", command);
+
+            JToken removed = Act("Uninstall", @"HKEY_LOCAL_MACHINE\" + Uninstall + "i5Dashed", null, "ApplicationController");
+
+            Assert.Equal("Uninstall Application i5 Dashed exited with return code 4.", (string)removed["statusDetail"]);
+        }
+
         [Fact]
         public void StartupListShowsRunValuesAndStartupFolderFilesByUserTypeAndName()
         {
@@ -174,7 +186,7 @@ namespace ReactiveManagement.Tests
             Done("EnableStartup", id);
 
             Assert.Equal(new byte[] { 3, 0, 0, 0 }, disabled.Take(4));
-            DateTime disabledAt = new DateTime(BitConverter.ToInt64(disabled, 4) + new DateTime(1600, 12, 31, 20, 0, 0).Ticks);
+            DateTime disabledAt = DateTime.FromFileTime(BitConverter.ToInt64(disabled, 4)); // a FILETIME, UTC
             Assert.InRange(disabledAt, DateTime.Now.AddMinutes(-5), DateTime.Now);
             Assert.False((bool)item["enabled"]);
             Assert.Equal(disabledAt.ToString("o"), (string)item["disabledTime"]);

@@ -64,7 +64,10 @@ namespace ReactiveManagement.Tests
             Assert.Equal(new[] { false, false, true, true, true }, Flags(carol));
             Assert.Equal(new DateTime(2026, 12, 9, 8, 30, 0), ((DateTime)alice["lastLogonTime"]).ToUniversalTime());
             Assert.True((bool)alice["accountNeverExpire"]);
+            Assert.True((bool)carol["accountNeverExpire"]); // accountExpires 0
             Assert.False((bool)bob["accountNeverExpire"]);
+            Assert.Equal(new DateTime(2026, 10, 1, 12, 0, 0), ((DateTime)alice["pwdLastSet"]).ToUniversalTime());
+            Assert.Equal(JTokenType.Null, carol["pwdLastSet"].Type); // pwdLastSet 0
             Assert.Equal(new DateTime(2027, 6, 30), ((DateTime)bob["accountExpiry"]).ToUniversalTime());
         }
 
@@ -121,13 +124,14 @@ namespace ReactiveManagement.Tests
         [InlineData(true, true, 512, false, true)]
         [InlineData(false, false, 512, true, false)]
         [InlineData(true, true, 512 | 0x40, false, false)]
-        public void ResetPwdSetsThePasswordAndUnlocksOrExpiresAsAsked(bool unlock, bool change, int flags, bool locked, bool mustChange)
+        [InlineData(null, null, 512, true, false)]
+        public void ResetPwdSetsThePasswordAndUnlocksOrExpiresAsAsked(bool? unlock, bool? change, int flags, bool locked, bool mustChange)
         {
             string name = AddUser(flags | 0x10, 134353296000000000);
             DateTime before = DateTime.UtcNow.AddSeconds(-1);
 
-            var response = Request("DomainController", "ResetPwd", UserRequest(name,
-                string.Format(",{{'paramName':'UserPwd','paramValue':'N3w-secret'}},{{'paramName':'UnlockUser','paramValue':'{0}'}},{{'paramName':'ChangePasswordAtNextLogon','paramValue':'{1}'}}", unlock, change)));
+            var response = Request("DomainController", "ResetPwd", UserRequest(name, ",{'paramName':'UserPwd','paramValue':'N3w-secret'}" + (unlock == null ? "" :
+                string.Format(",{{'paramName':'UnlockUser','paramValue':'{0}'}},{{'paramName':'ChangePasswordAtNextLogon','paramValue':'{1}'}}", unlock, change))));
 
             Assert.Equal("Completed", response.Status);
             JToken user = Extended(response)["Data"][0];

@@ -197,6 +197,7 @@ namespace ReactiveManagement.Tests
         [InlineData("SetValueData", "number", "", "ValueData", "x", "Input string was not in a correct format.")]
         [InlineData("RenameValue", "new", "", "ValueName", "missing", "Value missing does not exist in key {0}.")]
         [InlineData("DeleteValue", "missing", "", null, null, "Value missing does not exist in key {0}.")]
+        [InlineData("GetKey", "HKEY_LOCAL_MACHINE\\SOFTWARE\\i5missing", "", null, null, "Key HKEY_LOCAL_MACHINE\\SOFTWARE\\i5missing does not exist or cannot be read.")]
         public void ActionsFailWithTheirMessage(string action, string target, string keySuffix, string name, string value, string message)
         {
             string key = NewKey();

@@ -140,7 +140,9 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     // Get display name of the service
                     dependencies.Add(childService.DisplayName);
+                    childService.Dispose();
                 }
+                service.Dispose();
                 if (dependencies.Count > 0)
                 {
                     // Add the service and dependencies to the list

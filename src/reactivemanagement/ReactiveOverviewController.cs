@@ -186,7 +186,8 @@ namespace dradaria.agent.ReactiveManagement
                 List<ProcessInfoCollector.TopProcessItem> topCpuProcesses = ProcessInfoCollector.ProcessInfoCollector.Instance.GetTopN(6, "CPU");                
                 if(topCpuProcesses != null && topCpuProcesses.Count > 0)
                 {
-                    if (topCpuProcesses.Count == 6)
+                    // the idle process (ID 0) is left out
+                    if (topCpuProcesses.Count == 6 || topCpuProcesses.Exists(item => item.ProcessID == 0))
                     {
                         overviewDetails.CpuTop5Processes = new CpuTop5ProcessDetail[topCpuProcesses.Count - 1];
                     }

@@ -294,11 +294,12 @@ namespace System.DirectoryServices
         public void Dispose() { }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         private readonly List<SearchResult> _results;
         internal SearchResultCollection(List<SearchResult> results) { _results = results; }
         public IEnumerator GetEnumerator() { return _results.GetEnumerator(); }
+        public void Dispose() { }
     }
 
     public class SearchResult
@@ -485,12 +486,21 @@ namespace System.DirectoryServices.AccountManagement
 
         public PrincipalSearcher(Principal queryFilter) { _queryFilter = queryFilter; }
 
-        public IEnumerable<Principal> FindAll()
+        public PrincipalSearchResult<Principal> FindAll()
         {
-            return MachineState.Read(root => Ldap.FindDomain(root, _queryFilter.Context.Name).Elements("User")
-                .Select(u => (Principal)new UserPrincipal(_queryFilter.Context) { Entry = u }).ToList());
+            return new PrincipalSearchResult<Principal>(MachineState.Read(root => Ldap.FindDomain(root, _queryFilter.Context.Name).Elements("User")
+                .Select(u => (Principal)new UserPrincipal(_queryFilter.Context) { Entry = u }).ToList()));
         }
 
+        public void Dispose() { }
+    }
+
+    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
+    {
+        private readonly List<T> _principals;
+        internal PrincipalSearchResult(List<T> principals) { _principals = principals; }
+        public IEnumerator<T> GetEnumerator() { return _principals.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         public void Dispose() { }
     }
 }

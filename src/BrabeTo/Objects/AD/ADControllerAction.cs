@@ -134,18 +134,20 @@ namespace dradaria.agent.ReactiveManagement
                 string changePasswordAtNextLogon = GetActionParameterValue(ADActionParameter.ChangePasswordAtNextLogon.ToString(), null);
                 string unlockUser = GetActionParameterValue(ADActionParameter.UnlockUser.ToString(), null);
 
-                System.DirectoryServices.AccountManagement.UserPrincipal userPrincipal = ADAccount.GetUser(target);
-
-                if (userPrincipal.IsAccountLockedOut() && bool.Parse(unlockUser))
+                using (System.DirectoryServices.AccountManagement.UserPrincipal userPrincipal = ADAccount.GetUser(target))
                 {
-                    userPrincipal.UnlockAccount();
-                }
+                    // UnlockUser and ChangePasswordAtNextLogon may be left out: no unlock, no change at next logon
+                    if (userPrincipal.IsAccountLockedOut() && unlockUser != null && bool.Parse(unlockUser))
+                    {
+                        userPrincipal.UnlockAccount();
+                    }
 
-                userPrincipal.SetPassword(userPwd);
+                    userPrincipal.SetPassword(userPwd);
 
-                if (bool.Parse(changePasswordAtNextLogon) && !userPrincipal.UserCannotChangePassword)
-                {
-                    userPrincipal.ExpirePasswordNow();
+                    if (changePasswordAtNextLogon != null && bool.Parse(changePasswordAtNextLogon) && !userPrincipal.UserCannotChangePassword)
+                    {
+                        userPrincipal.ExpirePasswordNow();
+                    }
                 }
 
                 isSucceeded = true;

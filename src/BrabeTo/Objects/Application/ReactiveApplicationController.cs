@@ -73,14 +73,25 @@ namespace dradaria.agent.ReactiveManagement
                                 applicationName = objValue.ToString();
                             }
 
+                            // the program ends at its closing quote, else at the first switch: /x or -x
                             int execIndex = quietUninstallStr.IndexOf('/');
+                            int dashIndex = quietUninstallStr.IndexOf(" -");
                             string fileName = quietUninstallStr;
                             string arguments = string.Empty;
 
+                            if (quietUninstallStr.StartsWith("\""))
+                            {
+                                execIndex = quietUninstallStr.IndexOf('"', 1) + 1;
+                            }
+                            else if (dashIndex >= 0 && (execIndex < 0 || dashIndex < execIndex))
+                            {
+                                execIndex = dashIndex;
+                            }
+
                             if (execIndex >= 0)
                             {
-                                fileName = quietUninstallStr.Substring(0, execIndex);
-                                arguments = quietUninstallStr.Substring(execIndex);
+                                fileName = quietUninstallStr.Substring(0, execIndex).Trim().Trim('"');
+                                arguments = quietUninstallStr.Substring(execIndex).Trim();
                             }
 
                             if(Logger.IsDebugEnabled)
@@ -101,6 +112,7 @@ namespace dradaria.agent.ReactiveManagement
                             return true;
                         }
 
+                        returnMessage = string.Format("Cannot silently uninstall application {0} or it was uninstalled.", target);
                     }
                     else
                     {

@@ -74,7 +74,11 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     returnMessage = "Request failed";                    
                 }
-            }            
+            }
+            else
+            {
+                returnMessage = string.Format("Key {0} does not exist or cannot be read.", keyPath);
+            }
             return regKey;
         }
 

@@ -8,8 +8,8 @@ namespace dradaria.agent.ReactiveManagement
 {
     class StartupAction : BaseReactiveFeature
     {
-        private static AgentLog Logger = new AgentLog(LogManager.GetLogger(typeof(ApplicationAction)));
-        private readonly string controllerName = "ApplicationController";
+        private static AgentLog Logger = new AgentLog(LogManager.GetLogger(typeof(StartupAction)));
+        private readonly string controllerName = "StartupController";
 
         private ReactiveStartupController _reactiveController = new ReactiveStartupController();
 

@@ -61,14 +61,18 @@ namespace dradaria.agent.ReactiveManagement
 
                     using (PrincipalSearcher vPrincipalSearcher = new PrincipalSearcher(new UserPrincipal(vPrincipalContext)))
                     {
-                        foreach (var result in vPrincipalSearcher.FindAll())
+                        using (PrincipalSearchResult<Principal> results = vPrincipalSearcher.FindAll())
                         {
-                            string vAccount = result.SamAccountName;
-                            DomainUser _vDomainUser = GetOneADUser(domainPath, vAccount);
-
-                            if (_vDomainUser != null)
+                            foreach (var result in results)
                             {
-                                _vResult.Add(_vDomainUser);
+                                string vAccount = result.SamAccountName;
+                                result.Dispose();
+                                DomainUser _vDomainUser = GetOneADUser(domainPath, vAccount);
+
+                                if (_vDomainUser != null)
+                                {
+                                    _vResult.Add(_vDomainUser);
+                                }
                             }
                         }
                     }
@@ -94,16 +98,21 @@ namespace dradaria.agent.ReactiveManagement
                 string _vCurrentDomainPath = GetCurrentDomainPath(domainPath);
                 _vLogger.Info("AD get domain path for: " + _vCurrentDomainPath);
 
-                DirectoryEntry entry = new DirectoryEntry(_vCurrentDomainPath);
-                _vLogger.Info("Directory entry created: " + entry.Name);
-
-                DirectorySearcher mySearcher = new DirectorySearcher(entry);
-                mySearcher.Filter = "(&(objectCategory=person)(objectClass=user))";
-                _vLogger.Info("Directory Filter created: " + mySearcher.Filter);
-
-                foreach (SearchResult result in mySearcher.FindAll())
+                using (DirectoryEntry entry = new DirectoryEntry(_vCurrentDomainPath))
+                using (DirectorySearcher mySearcher = new DirectorySearcher(entry))
                 {
-                    _vResult.Add(GetOneADUser(result, entry));
+                    _vLogger.Info("Directory entry created: " + entry.Name);
+
+                    mySearcher.Filter = "(&(objectCategory=person)(objectClass=user))";
+                    _vLogger.Info("Directory Filter created: " + mySearcher.Filter);
+
+                    using (SearchResultCollection results = mySearcher.FindAll())
+                    {
+                        foreach (SearchResult result in results)
+                        {
+                            _vResult.Add(GetOneADUser(result, entry));
+                        }
+                    }
                 }
                 returnMessage = "success";
             }
@@ -259,7 +268,8 @@ namespace dradaria.agent.ReactiveManagement
                 else
                 {
                     var accountexpiresProperty = GetUserProperty(searchResult, "accountexpires");
-                    if (accountexpiresProperty == "9223372036854775807")
+                    // 0 and the largest value both mean that the account never expires
+                    if (accountexpiresProperty == "9223372036854775807" || accountexpiresProperty == "0")
                     {
                         _vDomainUser.AccountNeverExpire = true;
                     }
@@ -275,14 +285,18 @@ namespace dradaria.agent.ReactiveManagement
                     _vDomainUser.ChangePasswordAtNextLogon = "0".Equals(pwdlastset);
                 }
 
-                if (searchResult.Properties.Contains("pwdlastsetuser"))
+                // pwdLastSet 0 is no time: the password must change at next logon
+                if (searchResult.Properties.Contains("pwdlastset") && !_vDomainUser.ChangePasswordAtNextLogon)
                 {
-                    var pwdlastsetDateTime = DateTime.FromFileTime((Int64)searchResult.Properties["pwdlastsetuser"][0]);
+                    var pwdlastsetDateTime = DateTime.FromFileTime((Int64)searchResult.Properties["pwdlastset"][0]);
 
                     _vDomainUser.PwdLastSet = pwdlastsetDateTime.ToString("o");
                 }
 
-                _vDomainUser.GroupMembership = GetAdGroupsForUser(GetUserProperty(searchResult, "distinguishedname"), searchResult.GetDirectoryEntry(), domainDirectoryEntry).ToArray();
+                using (DirectoryEntry userDirectoryEntry = searchResult.GetDirectoryEntry())
+                {
+                    _vDomainUser.GroupMembership = GetAdGroupsForUser(GetUserProperty(searchResult, "distinguishedname"), userDirectoryEntry, domainDirectoryEntry).ToArray();
+                }
             }
             catch (Exception ex)
             {
@@ -308,9 +322,11 @@ namespace dradaria.agent.ReactiveManagement
 
             foreach (object ob in (IEnumerable)obGroups)
             {
-                DirectoryEntry obGpEntry = new DirectoryEntry(ob);
-
-                string gpName = obGpEntry.Name.Replace("cn=", String.Empty);
+                string gpName;
+                using (DirectoryEntry obGpEntry = new DirectoryEntry(ob))
+                {
+                    gpName = obGpEntry.Name.Replace("cn=", String.Empty);
+                }
                 gpName = gpName.Replace("CN=", String.Empty);
                 if (!groups.Contains(gpName))
                 {
@@ -318,7 +334,11 @@ namespace dradaria.agent.ReactiveManagement
                 }
             }
 
-            groups.Add(GetPrimaryGroupName(userADEntry));
+            string primaryGroupName = GetPrimaryGroupName(userADEntry);
+            if (primaryGroupName != null)
+            {
+                groups.Add(primaryGroupName);
+            }
 
             return groups.ToArray();
         }
@@ -356,16 +376,18 @@ namespace dradaria.agent.ReactiveManagement
 
                     string path = string.Format("LDAP://<SID={0}>", builder.ToString());
 
-                    DirectoryEntry groupEntry = new DirectoryEntry(path, null, null, AuthenticationTypes.Secure);
-                    try
+                    using (DirectoryEntry groupEntry = new DirectoryEntry(path, null, null, AuthenticationTypes.Secure))
                     {
-                        object nativeobj = groupEntry.NativeObject;
+                        try
+                        {
+                            object nativeobj = groupEntry.NativeObject;
 
-                        primaryGroupName = groupEntry.Properties["cn"][0].ToString();
-                    }
-                    catch
-                    {
-                        //Error due to primary group was disabled.
+                            primaryGroupName = groupEntry.Properties["cn"][0].ToString();
+                        }
+                        catch
+                        {
+                            //Error due to primary group was disabled.
+                        }
                     }
                 }
             }
@@ -385,11 +407,14 @@ namespace dradaria.agent.ReactiveManagement
                     mySearcher.SearchScope = SearchScope.Subtree;
                     mySearcher.PropertiesToLoad.Add("cn");
 
-                    foreach (SearchResult result in mySearcher.FindAll())
+                    using (SearchResultCollection results = mySearcher.FindAll())
                     {
-                        if (result.Properties.Contains("cn"))
-                            groups.Add(result.Properties["cn"][0].ToString());
+                        foreach (SearchResult result in results)
+                        {
+                            if (result.Properties.Contains("cn"))
+                                groups.Add(result.Properties["cn"][0].ToString());
 
+                        }
                     }
 
                     try

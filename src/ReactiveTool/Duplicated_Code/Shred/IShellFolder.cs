@@ -8,6 +8,7 @@ namespace Shell32
     [ComImport]
     [Guid("BBCBDE60-C3FF-11CE-8350-444553540000")]
     [DefaultMember("Title")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface Folder
     {
         [DispId(0x60020005)]
@@ -17,6 +18,7 @@ namespace Shell32
     [ComImport]
     [DefaultMember("Name")]
     [Guid("FAC32C80-CBE4-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface FolderItem
     {
         object GetLink

@@ -17,7 +17,7 @@ namespace dradaria.agent.ReactiveManagement
     class ReactiveStartupController : IReactiveToolController
     {
         #region Members
-        private static dradaria.agent.framework.AgentLog Logger = new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(ApplicationAction)), null, null);
+        private static dradaria.agent.framework.AgentLog Logger = new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(StartupAction)), null, null);
 
         static string HKLM = "HKEY_LOCAL_MACHINE";
         static string HKU = "HKEY_USERS\\";
@@ -57,8 +57,6 @@ namespace dradaria.agent.ReactiveManagement
         readonly UInt32 CPU_MEDIUM              = 300000;               // 3m
         readonly UInt32 DISKIO_HIGH             = 3145728;              // 3143k
         readonly UInt32 DISKIO_MEDIUM           = 307200;               // 300k
-
-        static readonly DateTime DT1600         = new DateTime(1600, 12, 31, 20, 0, 0);
 
         readonly String DISABLED                = "020000000000000000000000";
         readonly String ENABLED                 = "03000000";
@@ -186,7 +184,7 @@ namespace dradaria.agent.ReactiveManagement
 
                     RegistryValueKind type = RegistryValueKind.Binary;
 
-                    byte[] bytes = BitConverter.GetBytes(DateTime.Now.Ticks - DT1600.Ticks);
+                    byte[] bytes = BitConverter.GetBytes(DateTime.Now.ToFileTime());
                     String data = string.Empty;
                     foreach (byte b in bytes)
                     {
@@ -1217,10 +1215,17 @@ namespace dradaria.agent.ReactiveManagement
                     // iterate through them
                     foreach (Process c in processes)
                     {
-                        ProcessModule module = c.MainModule;
-                        if (String.Compare(module.FileName, fineName, true) == 0)
+                        using (c)
                         {
-                            return true;
+                            try
+                            {
+                                ProcessModule module = c.MainModule;
+                                if (String.Compare(module.FileName, fineName, true) == 0)
+                                {
+                                    return true;
+                                }
+                            }
+                            catch { } // its module cannot be read: another bitness, or no access
                         }
                     }
                 }
@@ -1261,7 +1266,7 @@ namespace dradaria.agent.ReactiveManagement
                                         try
                                         {
                                             ulong timestamp = BitConverter.ToUInt64(bytes, 4);
-                                            DateTime disabled = new DateTime(((Int64)timestamp) + DT1600.Ticks);
+                                            DateTime disabled = DateTime.FromFileTime((Int64)timestamp);
                                             disabledTime = disabled.ToString("o");
                                         }
                                         catch { }

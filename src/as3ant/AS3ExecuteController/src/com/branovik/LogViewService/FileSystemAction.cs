@@ -89,7 +89,7 @@ namespace dradaria.agent.ReactiveManagement
                     Logger.ErrorFormat("{0} action {1} caught exception: {2}", controllerName, featureAction.ToString(), returnMessage);
                 }
             }
-            if (returnList.Count == 0 && returnMessage != null)
+            if (returnList.Count == 0 && returnMessage != null && targetList != null)
             {
                 returnList = targetList.Select(target => new Result { Target = target, Status = ResponseStatus.Failed.ToString(), StatusDetail = returnMessage }).ToList();
             }
