@@ -43,6 +43,28 @@ namespace ReactiveManagement.Tests
         }
 
         [Fact]
+        public void ActionPastTheTimeLimitIsReportedTerminated()
+        {
+            var server = Server;
+            XDocument config = XDocument.Load(GetConfigItem.AgentConfigPath);
+            XElement limit = config.Root.Element("ReactiveConfig").Element("DirectSupportActionTimeout");
+            string minutes = limit.Value;
+            limit.Value = "0";
+            config.Save(GetConfigItem.AgentConfigPath);
+            try
+            {
+                var response = Request("CommandPrompt", "Start", "{'globalParameters':[{'paramName':'timeout','paramValue':'10'}],'targets':[{'targetId':'sleep 3'}]}", 10);
+
+                Assert.Equal("FailedTerminated", response.Status);
+            }
+            finally
+            {
+                limit.Value = minutes;
+                config.Save(GetConfigItem.AgentConfigPath);
+            }
+        }
+
+        [Fact]
         public void RestartReportsUnansweredRequestsAsCrashedAndResendsStoredResponses()
         {
             var server = Server;

@@ -145,9 +145,9 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     delayRebootActionList.Remove(_ReactiveActionParameters.Uuid);
                 }
+                // in finally: the exception of an aborted thread goes on after its catch
+                reactiveFeatureList.Remove(this);
             }
-
-            reactiveFeatureList.Remove(this);
         }
 
         public void SubmitResponse(FeatureActionResult _FeatureActionResult)
@@ -157,7 +157,7 @@ namespace dradaria.agent.ReactiveManagement
                 int CHUNK_SIZE = ApplianceConfig.Instance.XmppChunkInKBytes * 1024;
                 //CHUNK_SIZE per base64 administration letter with english alphabet
                 UTF8Encoding utf8 = new UTF8Encoding();
-                string extentedResponse = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ExtendedResponse));
+                string extentedResponse = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ExtendedResponse ?? string.Empty));
                 int extentedResponseLen = extentedResponse.Length;
 
                 int ChunkNumbersFloor = extentedResponseLen / CHUNK_SIZE;
@@ -226,7 +226,7 @@ namespace dradaria.agent.ReactiveManagement
                                 XmlFileHelper.UpdateNodeInXMLFile(ReactiveXMLParams.xmlRequestFileFullPath, XmlRequestXPathString, xmlrequest, Logger);
                             }
                             
-                            if (_FeatureActionResult.Status == ResponseStatus.Completed.ToString())
+                            if (n == 0 && _FeatureActionResult.Status == ResponseStatus.Completed.ToString())
                             {
                                 if (!XmlFileHelper.AppendObject2NodeInXMLFile(ReactiveXMLParams.xmlRequestFileFullPath, XmlRequestXPathString, _FeatureActionResult, Logger))
                                 {
@@ -498,6 +498,7 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     Logger.ErrorFormat("GetFeatureActionResult=> Caught exception: {0}", e.Message);
                 }
+                feedbackForFeatureAction.Status = ResponseStatus.Failed.ToString();
             }
             return feedbackForFeatureAction;
         }
@@ -597,7 +598,7 @@ namespace dradaria.agent.ReactiveManagement
                             {
                                 lock (updateResultLock)
                                 {
-                                    _updateResultList = results;
+                                    _updateResultList = new List<Result>(results);
                                 }
                             }
                             else
@@ -753,7 +754,7 @@ namespace dradaria.agent.ReactiveManagement
 
         private XElement BuildResponse(FeatureActionResult _FeatureActionResult, string extentedResponse, int extendedResponsePart, int extendedResponseTotal)
         {
-            { XElement rsValue = ReactiveManagementUtil.BuildMessageElement(); XElement sbjValue = new XElement("subject"); sbjValue.Value = "ApplianceActionSend"; XElement bodyValue = new XElement("body"); UTF8Encoding utf8 = new UTF8Encoding(); bodyValue.Value = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ActionResultJson)); rsValue.Add(sbjValue); rsValue.Add(bodyValue); XElement prsValue = ReactiveManagementUtil.BuildPropertiesHeader();
+            { XElement rsValue = ReactiveManagementUtil.BuildMessageElement(); XElement sbjValue = new XElement("subject"); sbjValue.Value = "ApplianceActionSend"; XElement bodyValue = new XElement("body"); UTF8Encoding utf8 = new UTF8Encoding(); bodyValue.Value = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ActionResultJson ?? string.Empty)); rsValue.Add(sbjValue); rsValue.Add(bodyValue); XElement prsValue = ReactiveManagementUtil.BuildPropertiesHeader();
                 prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("status", _FeatureActionResult.Status));
                 prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("completeCount", _FeatureActionResult.CompleteCount));
                 prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponse", extentedResponse));

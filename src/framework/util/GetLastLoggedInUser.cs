@@ -34,7 +34,7 @@ namespace dradaria.agent.framework.util
         private const int WTSUserName = 5;
         private const int WTSDomainName = 7;
 
-        [DllImport("wtsapi32.dll")]
+        [DllImport("wtsapi32.dll", SetLastError = true)]
         private static extern IntPtr WTSOpenServer(string pServerName);
 
         [DllImport("wtsapi32.dll")]
@@ -48,9 +48,6 @@ namespace dradaria.agent.framework.util
 
         [DllImport("wtsapi32.dll")]
         private static extern void WTSFreeMemory(IntPtr pMemory);
-
-        [DllImport("kernel32.dll")]
-        private static extern int WTSGetActiveConsoleSessionId();
 
         private readonly AgentLog _logger;
 
@@ -66,7 +63,12 @@ namespace dradaria.agent.framework.util
             try
             {
                 server = WTSOpenServer(host);
-                int consoleSessionId = WTSGetActiveConsoleSessionId();
+                if (server == IntPtr.Zero)
+                {
+                    // a zero handle would be this machine's, not the host's
+                    _logger.ErrorFormat("ListUsers=> WTSOpenServer on {0} failed with error {1}", host, Marshal.GetLastWin32Error());
+                    return users;
+                }
                 IntPtr sessions;
                 int count;
                 if (!WTSEnumerateSessions(server, 0, 1, out sessions, out count))
@@ -86,7 +88,7 @@ namespace dradaria.agent.framework.util
                             userLoggedInfo user = new userLoggedInfo();
                             user.domainUserName = QuerySessionString(server, session.SessionID, WTSDomainName) + "\\" + userName;
                             user.connectState = session.State;
-                            user.consoleSession = (session.SessionID == consoleSessionId);
+                            user.consoleSession = (String.Compare(session.pWinStationName, "Console", true) == 0);
                             users.Add(user);
                         }
                     }

@@ -18,9 +18,10 @@ namespace dradaria.agent.framework.util
 
         /// <summary>
         /// Splits the hive off a full key path (HKEY_LOCAL_MACHINE\SOFTWARE\..., HKEY_USERS\<SID>\...): returns the
-        /// hive's root key, or null for an unknown hive, and leaves in keyPath the path below it.
+        /// hive's root key (a user's hive opened for writing only when asked), or null for an unknown hive, and
+        /// leaves in keyPath the path below it.
         /// </summary>
-        public static RegistryKey GetRootKey(ref string keyPath)
+        public static RegistryKey GetRootKey(ref string keyPath, bool writable = false)
         {
             string path = (keyPath ?? string.Empty).Trim('\\');
             int index = path.IndexOf('\\');
@@ -39,7 +40,7 @@ namespace dradaria.agent.framework.util
                     index = keyPath.IndexOf('\\');
                     string sid = index < 0 ? keyPath : keyPath.Substring(0, index);
                     keyPath = index < 0 ? string.Empty : keyPath.Substring(index + 1).Trim('\\');
-                    return Registry.Users.OpenSubKey(sid, true);
+                    return Registry.Users.OpenSubKey(sid, writable);
                 case "HKEY_CURRENT_USER":
                     return Registry.CurrentUser;
                 case "HKEY_CLASSES_ROOT":
@@ -61,7 +62,7 @@ namespace dradaria.agent.framework.util
         private static RegistryKey OpenKey(string key, bool writable)
         {
             string path = key;
-            RegistryKey root = RegistryUtil.GetRootKey(ref path);
+            RegistryKey root = RegistryUtil.GetRootKey(ref path, writable);
             if (root == null || path.Length == 0)
             {
                 return root;
@@ -438,7 +439,7 @@ namespace dradaria.agent.framework.util
             {
                 string subPath = path;
                 RegistryKey hive = RegistryUtil.GetRootKey(ref subPath);
-                if (hive == null || excludedHives.Contains(hive.Name))
+                if (hive == null || excludedHives.Contains(hive.Name.Split('\\')[0]))
                 {
                     if (logger.IsDebugEnabled)
                     {

@@ -197,8 +197,9 @@ namespace dradaria.agent.framework.util
         {
             string query = string.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", name);
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection services = searcher.Get())
             {
-                foreach (ManagementObject service in searcher.Get())
+                foreach (ManagementObject service in services)
                 {
                     return service;
                 }

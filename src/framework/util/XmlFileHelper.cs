@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -12,6 +13,8 @@ namespace dradaria.agent.framework.util
     /// </summary>
     public static class XmlFileHelper
     {
+        // a serializer with a root override is generated anew each time it is made: one each, kept
+        private static readonly Dictionary<string, XmlSerializer> RootSerializers = new Dictionary<string, XmlSerializer>();
         private static readonly XmlSerializerNamespaces NoNamespaces = new XmlSerializerNamespaces(new[] { new System.Xml.XmlQualifiedName("", "") });
 
         private static XElement ToElement(object obj)
@@ -145,9 +148,18 @@ namespace dradaria.agent.framework.util
                 {
                     return default(T);
                 }
+                XmlSerializer serializer;
+                string key = typeof(T).FullName + "/" + root;
+                lock (RootSerializers)
+                {
+                    if (!RootSerializers.TryGetValue(key, out serializer))
+                    {
+                        serializer = RootSerializers[key] = new XmlSerializer(typeof(T), new XmlRootAttribute(root));
+                    }
+                }
                 using (var stream = File.OpenRead(file))
                 {
-                    return (T)new XmlSerializer(typeof(T), new XmlRootAttribute(root)).Deserialize(stream);
+                    return (T)serializer.Deserialize(stream);
                 }
             }
             catch (Exception ex)
