@@ -90,7 +90,7 @@ namespace dradaria.agent.ReactiveManagement
 
                             if (execIndex >= 0)
                             {
-                                fileName = quietUninstallStr.Substring(0, execIndex).Trim().Trim('"');
+                                fileName = quietUninstallStr.Substring(0, execIndex); // LaunchProcess trims spaces and quotes
                                 arguments = quietUninstallStr.Substring(execIndex).Trim();
                             }
 
