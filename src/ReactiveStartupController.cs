@@ -58,8 +58,8 @@ namespace dradaria.agent.ReactiveManagement
         readonly UInt32 DISKIO_HIGH             = 3145728;              // 3143k
         readonly UInt32 DISKIO_MEDIUM           = 307200;               // 300k
 
-        readonly String DISABLED                = "020000000000000000000000";
-        readonly String ENABLED                 = "03000000";
+        readonly String ENABLED                 = "020000000000000000000000";
+        readonly String DISABLED                = "03000000";
 
 
         #endregion
@@ -191,7 +191,7 @@ namespace dradaria.agent.ReactiveManagement
                         data += b.ToString("X2");
                     }
 
-                    String valueData = ENABLED + data;
+                    String valueData = DISABLED + data;
 
                     if (RegistryUtilReactive.CreateValue(startup.regKey, startup.regValue, type.ToString(), valueData, true, out returnMessage))
                     {
@@ -229,7 +229,7 @@ namespace dradaria.agent.ReactiveManagement
 
                     RegistryValueKind type = RegistryValueKind.Binary;
 
-                    if (RegistryUtilReactive.CreateValue(startup.regKey, startup.regValue, type.ToString(), DISABLED, true, out returnMessage))
+                    if (RegistryUtilReactive.CreateValue(startup.regKey, startup.regValue, type.ToString(), ENABLED, true, out returnMessage))
                     {
                         if (Logger.IsDebugEnabled)
                             Logger.DebugFormat("EnableStartupWin8=> {0} succeed.", startup.regValue);
@@ -570,9 +570,9 @@ namespace dradaria.agent.ReactiveManagement
                 object data = null;
                 String returnMessage = null;
 
-                String filepath = register.regRoot + register.key;
+                String keyPath = register.regRoot + register.key;
 
-                if (RegistryUtilReactive.GetValueData(filepath, register.item, ref type, ref data, ref returnMessage))
+                if (RegistryUtilReactive.GetValueData(keyPath, register.item, ref type, ref data, ref returnMessage))
                 {
                     if (type == RegistryValueKind.String && data != null)
                     {
@@ -627,13 +627,13 @@ namespace dradaria.agent.ReactiveManagement
                 object data = null;
                 returnMessage = null;
 
-                String filepath = startup.regKey + startup.regValue;
+                String keyPath = startup.regKey + startup.regValue;
 
                 String item = null;
                 String command = null;
                 String regRoot = null;
 
-                if (RegistryUtilReactive.GetValueData(filepath, "item", ref type, ref data, ref returnMessage))
+                if (RegistryUtilReactive.GetValueData(keyPath, "item", ref type, ref data, ref returnMessage))
                 {
                     if (type == RegistryValueKind.String && data != null)
                     {
@@ -641,7 +641,7 @@ namespace dradaria.agent.ReactiveManagement
                     }
                 }
 
-                if (RegistryUtilReactive.GetValueData(filepath, "command", ref type, ref data, ref returnMessage))
+                if (RegistryUtilReactive.GetValueData(keyPath, "command", ref type, ref data, ref returnMessage))
                 {
                     if (type == RegistryValueKind.String && data != null)
                     {
@@ -649,7 +649,7 @@ namespace dradaria.agent.ReactiveManagement
                     }
                 }
 
-                if (RegistryUtilReactive.GetValueData(filepath, "hkey", ref type, ref data, ref returnMessage))
+                if (RegistryUtilReactive.GetValueData(keyPath, "hkey", ref type, ref data, ref returnMessage))
                 {
                     if (type == RegistryValueKind.String && data != null)
                     {
@@ -662,7 +662,7 @@ namespace dradaria.agent.ReactiveManagement
                             regRoot = HKU + startup.userSID;
                         }
 
-                        if (RegistryUtilReactive.GetValueData(filepath, "key", ref type, ref data, ref returnMessage))
+                        if (RegistryUtilReactive.GetValueData(keyPath, "key", ref type, ref data, ref returnMessage))
                         {
                             if (type == RegistryValueKind.String && data != null)
                             {
@@ -718,18 +718,18 @@ namespace dradaria.agent.ReactiveManagement
                 object data = null;
                 returnMessage = null;
 
-                String filepath = startup.regKey + startup.regValue;
+                String keyPath = startup.regKey + startup.regValue;
 
                 String path = null;
                 String backup = null;
 
-                if (RegistryUtilReactive.GetValueData(filepath, "path", ref type, ref data, ref returnMessage))
+                if (RegistryUtilReactive.GetValueData(keyPath, "path", ref type, ref data, ref returnMessage))
                 {
                     if (type == RegistryValueKind.String && data != null)
                     {
                         path = data.ToString();
                         backup = null;
-                        if (RegistryUtilReactive.GetValueData(filepath, "backup", ref type, ref data, ref returnMessage))
+                        if (RegistryUtilReactive.GetValueData(keyPath, "backup", ref type, ref data, ref returnMessage))
                         {
                             if (type == RegistryValueKind.String && data != null)
                             {
@@ -763,7 +763,7 @@ namespace dradaria.agent.ReactiveManagement
                 }
                 else
                 {
-                    returnMessage = String.Format("Cannot find path in registry key {0}.", filepath);
+                    returnMessage = String.Format("Cannot find path in registry key {0}.", keyPath);
                 }
             }
             catch (Exception ex)
@@ -974,13 +974,13 @@ namespace dradaria.agent.ReactiveManagement
             {
                 Logger.DebugFormat("Startup total: {0}", applications.Count);
 
-                List<ReactiveStartup> sortList = (from ReactiveStartup in applications
-                                                  orderby ReactiveStartup.Name
-                                                  select ReactiveStartup).ToList();
+                List<ReactiveStartup> sortList = (from startup in applications
+                                                  orderby startup.Name
+                                                  select startup).ToList();
 
-                foreach (ReactiveStartup test in sortList)
+                foreach (ReactiveStartup startup in sortList)
                 {
-                    Logger.DebugFormat("ApplicationID: {0}", test.ApplicationID);
+                    Logger.DebugFormat("ApplicationID: {0}", startup.ApplicationID);
                 }
             }
 
@@ -1035,7 +1035,7 @@ namespace dradaria.agent.ReactiveManagement
         private bool FindChildren(ref List<ReactiveStartup> responseList, List<ReactiveStartup> childrenList)
         {
             bool found = false;
-            List<ReactiveStartup> twiceList = new List<ReactiveStartup>();
+            List<ReactiveStartup> descendantList = new List<ReactiveStartup>();
             foreach (ReactiveStartup ancestor in responseList)
             {
                 foreach (ReactiveStartup child in childrenList)
@@ -1051,48 +1051,48 @@ namespace dradaria.agent.ReactiveManagement
                             child.ParentPID = ancestor.ParentPID;
                         }
                         
-                        twiceList.Add(child);
+                        descendantList.Add(child);
                         found = true;
                     }
                 }
 
                 if (found)
                 {
-                    found = FindChildren(ref twiceList, childrenList);
+                    found = FindChildren(ref descendantList, childrenList);
                 }
             }
 
-            if (twiceList.Count > 0)
-                responseList.AddRange(twiceList);
+            if (descendantList.Count > 0)
+                responseList.AddRange(descendantList);
             return found;
         }
 
         private void ParseStartupInfoXML(String userSID, out List<ReactiveStartup> list)
         {
             list = new List<ReactiveStartup>();
-            String wdiFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), WDI_DIR);
+            String wdiFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), WDI_DIR);
             
             String xmlFile = null;
-            if (Directory.Exists(wdiFile))
+            if (Directory.Exists(wdiFolder))
             {
-                DirectoryInfo info = new DirectoryInfo(wdiFile);
-                FileInfo key = null;
+                DirectoryInfo info = new DirectoryInfo(wdiFolder);
+                FileInfo file = null;
                 if (userSID == ALLUSERS)
                 {
-                    key = info.GetFiles("*" + ".xml")
+                    file = info.GetFiles("*" + ".xml")
                                     .OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
                 }
                 else
                 {
-                    key = info.GetFiles(userSID + "_StartupInfo" + "*" + ".xml")
+                    file = info.GetFiles(userSID + "_StartupInfo" + "*" + ".xml")
                                 .OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
                 }
                 
-                xmlFile = key != null ? key.FullName : null;
+                xmlFile = file != null ? file.FullName : null;
             }
             else
             {
-                Logger.ErrorFormat("ParseStartupInfoXML => Directory {0} does not exist.", wdiFile);
+                Logger.ErrorFormat("ParseStartupInfoXML => Directory {0} does not exist.", wdiFolder);
                 return;
             }
 
@@ -1630,7 +1630,7 @@ namespace dradaria.agent.ReactiveManagement
                                         oneApp.Enabled = IsStartupEnabledWin8(regKey, valueName, out disabledTime);
                                         if (oneApp.Enabled)
                                         {
-                                            if (oneApp.StartupImpact == 0)
+                                            if (oneApp.StartupImpact == StartupImpactType.None)
                                             {
                                                 oneApp.StartupImpact = StartupImpactType.NotMeasured;
                                             }
@@ -1676,11 +1676,11 @@ namespace dradaria.agent.ReactiveManagement
                 {
                     try
                     {
-                        if (!IsStartupItem(appPath.ToString()))
+                        if (!IsStartupItem(appPath))
                             continue;
 
                         ReactiveStartup oneApp = new ReactiveStartup();
-                        oneApp.Name = Path.GetFileName(appPath.ToString());
+                        oneApp.Name = Path.GetFileName(appPath);
 
                         if (userSID == ALLUSERS)
                         {
@@ -1698,7 +1698,7 @@ namespace dradaria.agent.ReactiveManagement
                         oneApp.ApplicationID = userSID + APPLICATIONFOLDER + oneApp.Name;
 
                         String shortcutTarget = null;
-                        shortcutTarget = GetShortcutTarget(appPath.ToString());
+                        shortcutTarget = GetShortcutTarget(appPath);
                         if (String.IsNullOrEmpty(shortcutTarget))
                         {
                             oneApp.CommandLine = appPath;
@@ -1716,7 +1716,7 @@ namespace dradaria.agent.ReactiveManagement
                             oneApp.Enabled = IsStartupEnabledWin8(approvedRoot + REGKEY_STARTUPAPPROVED_FOLDER, oneApp.Name, out disabledTime);
                             if(oneApp.Enabled)
                             {
-                                if (oneApp.StartupImpact == 0)
+                                if (oneApp.StartupImpact == StartupImpactType.None)
                                 {
                                     oneApp.StartupImpact = StartupImpactType.NotMeasured;
                                 }
