@@ -221,7 +221,7 @@ namespace dradaria.agent.ReactiveManagement
                         {
                             if (_FeatureActionResult.Status != ResponseStatus.InProgress.ToString())
                             {
-                                XmlRequest xmlrequest = (XmlRequest) (object) XmlFileHelper.FindObjectInXMLFile(ReactiveXMLParams.xmlRequestFileFullPath, XmlRequestXPathString, typeof(XmlRequest), Logger);
+                                XmlRequest xmlrequest = (XmlRequest)XmlFileHelper.FindObjectInXMLFile(ReactiveXMLParams.xmlRequestFileFullPath, XmlRequestXPathString, typeof(XmlRequest), Logger);
                                 xmlrequest.endTimeStamp = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                 XmlFileHelper.UpdateNodeInXMLFile(ReactiveXMLParams.xmlRequestFileFullPath, XmlRequestXPathString, xmlrequest, Logger);
                             }
@@ -363,7 +363,7 @@ namespace dradaria.agent.ReactiveManagement
                                     if (resetInProgressStatus || _results.Count() > _updateResultList.Count())
                                     {
                                         // If _updateResultList not null remove it from head
-                                        if (null != (_updateResultList) && _updateResultList.Count() > 0)
+                                        if (null != _updateResultList && _updateResultList.Count() > 0)
                                         {
                                             _results.RemoveRange(0, _updateResultList.Count());
                                         }
@@ -387,7 +387,7 @@ namespace dradaria.agent.ReactiveManagement
                                         }
 
                                         // If _updateResultList not null insert it in head
-                                        if (null != (_updateResultList) && _updateResultList.Count() > 0)
+                                        if (null != _updateResultList && _updateResultList.Count() > 0)
                                         {
                                             _results.InsertRange(0, _updateResultList);
                                         }
@@ -396,7 +396,7 @@ namespace dradaria.agent.ReactiveManagement
                                         resultInProgress.ActionResultJson = JsonConvert.SerializeObject(rTResponse);
 
                                         // Update in-progress count
-                                        if (null != (_updateResultList) && _updateResultList.Count() > 0)
+                                        if (null != _updateResultList && _updateResultList.Count() > 0)
                                         {
                                             resultInProgress.CompleteCount = _updateResultList.Count().ToString();
                                         }
@@ -754,14 +754,23 @@ namespace dradaria.agent.ReactiveManagement
 
         private XElement BuildResponse(FeatureActionResult _FeatureActionResult, string extentedResponse, int extendedResponsePart, int extendedResponseTotal)
         {
-            { XElement rsValue = ReactiveManagementUtil.BuildMessageElement(); XElement sbjValue = new XElement("subject"); sbjValue.Value = "ApplianceActionSend"; XElement bodyValue = new XElement("body"); UTF8Encoding utf8 = new UTF8Encoding(); bodyValue.Value = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ActionResultJson ?? string.Empty)); rsValue.Add(sbjValue); rsValue.Add(bodyValue); XElement prsValue = ReactiveManagementUtil.BuildPropertiesHeader();
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("status", _FeatureActionResult.Status));
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("completeCount", _FeatureActionResult.CompleteCount));
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponse", extentedResponse));
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("messageUUID", _ReactiveActionParameters.Uuid));
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponsePart", extendedResponsePart.ToString())); // base64 chunk number
-                prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponseTotal", extendedResponseTotal.ToString())); // number of chukns
-            rsValue.Add(prsValue); return rsValue; }
+            XElement rsValue = ReactiveManagementUtil.BuildMessageElement();
+            XElement sbjValue = new XElement("subject");
+            sbjValue.Value = "ApplianceActionSend";
+            XElement bodyValue = new XElement("body");
+            UTF8Encoding utf8 = new UTF8Encoding();
+            bodyValue.Value = System.Convert.ToBase64String(utf8.GetBytes(_FeatureActionResult.ActionResultJson ?? string.Empty));
+            rsValue.Add(sbjValue);
+            rsValue.Add(bodyValue);
+            XElement prsValue = ReactiveManagementUtil.BuildPropertiesHeader();
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("status", _FeatureActionResult.Status));
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("completeCount", _FeatureActionResult.CompleteCount));
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponse", extentedResponse));
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("messageUUID", _ReactiveActionParameters.Uuid));
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponsePart", extendedResponsePart.ToString())); // base64 chunk number
+            prsValue.Add(ReactiveManagementUtil.BuildXElementForProperty("extendedResponseTotal", extendedResponseTotal.ToString())); // number of chukns
+            rsValue.Add(prsValue);
+            return rsValue;
         }
 
         private XmppFeatureType GetFeatureType(string feature)
