@@ -256,7 +256,7 @@ namespace dradaria.agent.ReactiveManagement
                 }
                 else
                 {
-                    string uriAddress = protocal + "://" + serverIP + ":" + port + FILETRANSFER + transferUUID; ;
+                    string uriAddress = protocal + "://" + serverIP + ":" + port + FILETRANSFER + transferUUID;
                     if (Logger.IsDebugEnabled)
                     {
                         Logger.DebugFormat("RetrieveFile=> from agent, execute action: {0}.", execute.ToString());
@@ -300,7 +300,7 @@ namespace dradaria.agent.ReactiveManagement
                     }
                     else
                     {
-                        string uriAddress = protocal + "://" + serverIP + ":" + port + LOGTRANSFER + transferUUID; ;
+                        string uriAddress = protocal + "://" + serverIP + ":" + port + LOGTRANSFER + transferUUID;
                         if (Logger.IsDebugEnabled)
                         {
                             Logger.DebugFormat("RetrieveLogs=> from agent, execute action: {0}.", execute.ToString());

@@ -209,8 +209,7 @@ namespace dradaria.agent.ReactiveManagement
                             overviewDetails.CpuTop5Processes[pos] = new CpuTop5ProcessDetail();
                             overviewDetails.CpuTop5Processes[pos].ProcessName = item.Name;
                             overviewDetails.CpuTop5Processes[pos].ProcessId = item.ProcessID.ToString();
-                            double usage = (double)item.CpuUsagePercent;
-                            overviewDetails.CpuTop5Processes[pos].CPUUsage = Utility.GetFormattedDouble(usage, 7);
+                            overviewDetails.CpuTop5Processes[pos].CPUUsage = Utility.GetFormattedDouble(item.CpuUsagePercent, 7);
                             pos++;
                             if (pos > 4)
                             {

@@ -53,7 +53,7 @@ namespace dradaria.agent.ReactiveManagement
                         }
                         break;
                     case FeatureAction.Delete:
-                        bool IsAnetworkPrinter = false;
+                        bool isNetworkPrinter = false;
                         userAccountName = GetActionParameterValue(PrinterActionParameter.UserAccountName.ToString(), null);
                         userAccountName = Utility.ConvertPredefinedConstantsToUserName(userAccountName);
                         string userSid = PrinterUtil.GetUserSidByUserName(userAccountName, ref returnMessage);
@@ -62,17 +62,17 @@ namespace dradaria.agent.ReactiveManagement
                         if (subKeys != null)
                         {
                             List<string> networkPrinters = PrinterUtil.GetListOfNetworkPrinters(subKeys, Logger);
-                            IsAnetworkPrinter = networkPrinters.Contains(target);
+                            isNetworkPrinter = networkPrinters.Contains(target);
                         }
-                        if (IsAnetworkPrinter)
+                        if (isNetworkPrinter)
                         {
                             string cmdString = AppDomain.CurrentDomain.BaseDirectory + "DisconnectNetworkPrinter.exe" + " \"" + target.Replace("\"", "\\\"") + "\"";
 
-                            IntPtr token1 = IntPtr.Zero;                            
-                            if (ProcessAsUser.GetTokenForSession(userAccountName, ref token1))
+                            IntPtr token = IntPtr.Zero;                            
+                            if (ProcessAsUser.GetTokenForSession(userAccountName, ref token))
                             {
                                 uint dwWinLogonPID = 0;
-                                actionSuccess = ProcessAsUser.LaunchProcessAsUserWithEnv(null, cmdString, null, token1, Logger, ref dwWinLogonPID);
+                                actionSuccess = ProcessAsUser.LaunchProcessAsUserWithEnv(null, cmdString, null, token, Logger, ref dwWinLogonPID);
                                 if (Logger.IsDebugEnabled)
                                 {
                                     Logger.DebugFormat("PrinterAction: LaunchProcessAsUserWithEnv(DisconnectNetworkPrinter.exe) return value: {0}", actionSuccess);

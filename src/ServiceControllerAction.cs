@@ -34,7 +34,7 @@ namespace dradaria.agent.ReactiveManagement
                 FeatureAction serviceAction = GetFeatureAction();
 
                 string actionParameter = null;
-                string actionParameter2 = null;
+                string accountDetail = null;
                 try
                 {
                     int minutes = 3;
@@ -136,18 +136,18 @@ namespace dradaria.agent.ReactiveManagement
                             actionParameter = GetActionParameterValue(ServiceActionParameter.LogOnType.ToString(),null);
                             if (actionParameter == "LocalSystem")
                             {
-                                actionParameter2 = GetActionParameterValue(ServiceActionParameter.AllowInteract.ToString(),null);
+                                accountDetail = GetActionParameterValue(ServiceActionParameter.AllowInteract.ToString(),null);
                             }
                             else if (actionParameter == "LocalService" || actionParameter == "NetworkService")
                             {
-                                actionParameter2 = null;
+                                accountDetail = null;
                             }
                             else
                             {
-                                actionParameter2 = GetActionParameterValue(ServiceActionParameter.AccountDetail.ToString(),null);
+                                accountDetail = GetActionParameterValue(ServiceActionParameter.AccountDetail.ToString(),null);
                             }
 
-                            if (_ReactiveServiceController.SetCredential(serviceName, actionParameter, actionParameter2, out statusDetail))
+                            if (_ReactiveServiceController.SetCredential(serviceName, actionParameter, accountDetail, out statusDetail))
                             {
                                 bSuccess = true;
                             }
